@@ -1,0 +1,679 @@
+namespace ExchangeBackup
+{
+	using System;
+	using System.IO;
+	using System.Web.Mail;
+	using System.Text;
+	using System.Runtime.InteropServices;
+	using System.Xml.Serialization;
+	using System.Collections;
+	using System.Net.Sockets;
+	using System.Threading;
+	using System.Reflection;
+	using System.Configuration;
+	using System.Timers;
+	using System.DirectoryServices;
+	using ADODB;
+	using CDO;
+	using CDOEXM;
+	using Microsoft.ApplicationBlocks.ExceptionManagement;
+	using Xceed.Zip;
+
+	public class PublicFolderBackuper : IBackuper
+	{
+		public PublicFolderBackuper()
+		{
+		}
+
+		private BackuperItemFailedEventHandler itemFailed;
+
+		public event BackuperItemFailedEventHandler BackupItemFailed
+		{
+			add
+			{
+				itemFailed += value;
+			}
+			remove
+			{
+				itemFailed -= value;
+			}
+		}
+
+		protected void OnItemFailed(BackuperItemFailedEventArgs e)
+		{
+			if (null != itemFailed)
+			{
+				itemFailed(this,e);
+			}
+		}
+
+		public void Backup(IDirectory backupItem,string storePath,BackupMode mode)
+		{
+			ADODB.Connection con=new ADODB.Connection();
+			ADODB.Recordset rs=new ADODB.Recordset();
+			double maxCount=0;
+			double conCount=0;
+			double itCount=0;
+			double curConCount=0;
+			string concls="";
+			DirectoryInfo storeDirInfo=null;
+
+			try
+			{
+				//对每个folder进行初始准备
+				storeDirInfo = new DirectoryInfo(storePath);
+				if (!storeDirInfo.Exists)
+				{
+					storeDirInfo.Create();
+				}
+				else if (BackupMode.Overwrite == mode)
+				{
+					// Overwrite mode clears everything stored earlier, so no item file from a
+					// previous run is kept.
+					storeDirInfo.Delete(true);
+					storeDirInfo.Create();
+				}
+				if(!File.Exists(storeDirInfo.FullName+Configuration.MetaDataFileName)
+					|| BackupMode.Overwrite == mode)
+				{
+					// The metadata file name gets the ".rbexag" suffix, but the existence check
+					// above tests the name without it.
+					using(Stream meta=File.Create(storeDirInfo.FullName+Configuration.MetaDataFileName+".rbexag"))
+					{
+						Metadata.MetadataSerializer.Serialize(meta,backupItem.Metadata);
+					}
+				}
+				
+
+				con.Provider="ExoleDb.DataSource";
+				con.Open(backupItem.Path,backupItem.Session.User,backupItem.Session.Password,0);
+					
+				//得到folder下所有的contentclass
+				string [] strArray=GetFolderContentClasses(con,backupItem.Path);
+				//计算总数：有contentclass的数目决定
+				maxCount=strArray.Length;
+				backupItem.Session.SubObjectCount=maxCount;
+
+				//一个目录对应一个contentclass
+				string verStr=BackupManager.verifyItem(storePath);
+				foreach(string tmpStr in strArray)
+				{
+					string sql=BackupManager.GetFolderQuery(backupItem.Path,tmpStr,false,verStr);
+					concls=tmpStr;
+					rs.Open(sql,con,ADODB.CursorTypeEnum.adOpenForwardOnly,LockTypeEnum.adLockUnspecified,0);
+					BackupManager.bkTime = System.DateTime.UtcNow.ToString();
+					if(rs.EOF)
+					{
+						rs.Close();
+						// An empty result from the full query is retried with the reduced query,
+						// which may still return rows for this content class.
+						SecBackup(backupItem,mode,con,concls,curConCount,maxCount,storeDirInfo);
+						continue;
+					}
+
+					itCount=0;	//初始化当前contentclass下的item数目
+
+					//遍历某contentclass下的item 取得url href							
+					rs.MoveFirst();
+					while(!rs.EOF)
+					{
+						string urlString=rs.Fields[0].Value.ToString();
+						string id=rs.Fields[1].Value.ToString();
+						string itemPath=storeDirInfo.FullName+urlString.Substring(urlString.LastIndexOf("/")+1);
+						itemPath+=".item";
+
+						CDO.IItem cdoItem=null;
+						try
+						{
+							if(mode==BackupMode.Overwrite || !File.Exists(itemPath))
+							{
+								cdoItem=new CDO.ItemClass();
+								cdoItem.DataSource.Open(urlString,con,ConnectModeEnum.adModeRead,RecordCreateOptionsEnum.adFailIfNotExists,RecordOpenOptionsEnum.adOpenSource,null,null);
+								// Paths over 248 characters are replaced by a numbered name. The
+								// counter lives on the session, so names stay unique across every
+								// folder in one run; for example, counters 0 and 1 give
+								// "longitem0.EML.item" and "longitem1.EML.item".
+								if(itemPath.Length>248)
+								{
+									itemPath=storeDirInfo.FullName+"longitem"+backupItem.Session.LongItemCount+".EML.item";
+									backupItem.Session.LongItemCount++;
+								}
+								// The backup is written to itemPath plus ".rbexag", so the
+								// File.Exists check above only sees a plain ".item" file, and any
+								// cleanup on failure looks for that plain name too.
+								using(Stream s=File.Create(itemPath+".rbexag")) //stream必须在using中
+								{
+									BackupManager.BackupItem(cdoItem,tmpStr,id,rs.Fields,s,backupItem.Session);
+									itCount++ ;
+								}
+							}
+						}
+						catch(Exception e1)
+						{
+							//备份存在问题的item时删除创建好的xml文件
+							if(File.Exists(itemPath))
+								File.Delete(itemPath);
+
+							BackuperItemFailedEventArgs ea1=new BackuperItemFailedEventArgs(urlString,e1);
+							OnItemFailed(ea1);
+						}
+						finally
+						{
+							// Each CDO item is released as soon as its row is done, so COM objects
+							// do not pile up over a large folder.
+							if(null!=cdoItem)
+								Marshal.ReleaseComObject(cdoItem);
+							// MoveNext is in the finally block, so a failed item still advances
+							// the cursor and the loop cannot spin on one row.
+							rs.MoveNext();
+
+						}//end try
+					}//end 遍历当前contentclass下所有item的while循环
+
+					rs.Close();
+					itCount=0;
+					curConCount ++ ;
+				}//end 遍历本folder下所有的contentclass的while循环
+			}
+			catch(OutOfMemoryException oe)		//内存不足
+			{
+				backupItem.Session.hasBackupWarning=true;
+				string warningMsg="System.Memory.OutofMemoryException in backing up "+backupItem.Path+"retrying backup with minimized objects.";
+				backupItem.Session.BackupWarningMessage=warningMsg;
+				// After running out of memory, the backup is retried for the content class that
+				// was current when it failed, using the reduced query, on the same connection. Any
+				// later content classes are not visited again here.
+				SecBackup(backupItem,mode,con,concls,curConCount,maxCount,storeDirInfo);
+				itCount=0;
+				curConCount ++ ;
+			}
+			catch(Exception e0)	//目录级的错误 连接问题或来自IExBpNtSink接口的错误
+			{
+				BackuperItemFailedEventArgs ea0=new BackuperItemFailedEventArgs(backupItem.Path,e0);
+				OnItemFailed(ea0);
+				// Folder-level failures are reported to listeners first and then rethrown, which
+				// stops the backup of this folder. Item-level failures are only reported.
+				throw new BackupException("Failed to backup "+backupItem.Path,e0);
+			}
+			finally//	Pact3:  清理战场
+			{
+				try
+				{
+					// Close is called only when the object is open, because closing a connection
+					// or recordset that is already closed raises an error. The whole cleanup sits
+					// in its own try block, so a failure here cannot hide the exception that
+					// started the unwind.
+					if(System.Convert.ToInt32(ADODB.ObjectStateEnum.adStateOpen)==con.State)
+						con.Close();
+
+					if(System.Convert.ToInt32(ADODB.ObjectStateEnum.adStateOpen)==rs.State)
+						rs.Close();
+
+					Marshal.ReleaseComObject(con);
+					Marshal.ReleaseComObject(rs);
+				}
+				catch(Exception e5)	//close部分不记log
+				{
+				}
+			}//end finally
+		}
+
+		/// <summary>
+		/// This is a second pass over one content class using the reduced query. Unlike Backup, all
+		/// errors here are only reported to listeners and never rethrown, so the caller always
+		/// carries on with the next content class.
+		/// </summary>
+		public void SecBackup(IDirectory backupItem,BackupMode mode,ADODB.Connection connection,string contentClass,double curConCount,double conLength,DirectoryInfo di)
+		{
+			double itCount = 0;
+			double conCount = 0;
+			ADODB.Recordset rs = new ADODB.Recordset();
+
+			try
+			{
+				string verStr=BackupManager.verifyItem(di.FullName);
+				string sql=BackupManager.GetFolderQuery(backupItem.Path,contentClass,true,verStr);
+				rs.Open(sql,connection,ADODB.CursorTypeEnum.adOpenForwardOnly,LockTypeEnum.adLockUnspecified,0);
+				BackupManager.bkTime = System.DateTime.UtcNow.ToString();
+				if(rs.EOF)
+				{
+					rs.Close();
+					return;
+				}
+				itCount=0;
+								
+				//遍历某contentclass下的item 取得url href	
+				rs.MoveFirst();
+				while(!rs.EOF)
+				{
+					string urlString = rs.Fields[0].Value.ToString();
+					string id=rs.Fields[1].Value.ToString();
+					string itemPath = di.FullName+urlString.Substring(urlString.LastIndexOf("/")+1);
+					itemPath+=".item";
+								
+					CDO.IItem cdoItem=null;
+					try
+					{
+						if(mode==BackupMode.Overwrite || !File.Exists(itemPath))
+						{
+							cdoItem=new CDO.ItemClass();
+							cdoItem.DataSource.Open(urlString,connection,ConnectModeEnum.adModeRead,RecordCreateOptionsEnum.adFailIfNotExists,RecordOpenOptionsEnum.adOpenSource,null,null);
+							if(itemPath.Length>248)
+							{
+								itemPath=di.FullName+"longitem"+backupItem.Session.LongItemCount+".EML.item";
+								backupItem.Session.LongItemCount++;
+							}
+							using(Stream s=File.Create(itemPath+".rbexag"))
+							{
+								BackupManager.BackupItem(cdoItem,contentClass,id,rs.Fields,s,backupItem.Session);
+								itCount ++ ;
+							}
+						}
+					}
+					catch(Exception e1)
+					{
+						if(File.Exists(itemPath))					//备份异常项目时删除xml文件避免xml文件不完整
+							File.Delete(itemPath);
+							
+						BackuperItemFailedEventArgs ea1=new BackuperItemFailedEventArgs(urlString,e1);
+						OnItemFailed(ea1);
+					}
+					finally									//	Pact3:  清理战场
+					{
+						if(null!=cdoItem)
+							Marshal.ReleaseComObject(cdoItem);
+						rs.MoveNext();
+					}//end try
+				}//end 遍历整个contentclass下数据的while循环
+				rs.Close();
+			}
+			catch(Exception e2)
+			{
+				BackuperItemFailedEventArgs ea2=new BackuperItemFailedEventArgs(backupItem.Path,e2);
+				OnItemFailed(ea2);
+			}
+			finally
+			{
+				try
+				{
+					if(System.Convert.ToInt32(ADODB.ObjectStateEnum.adStateOpen)==rs.State)
+						rs.Close();
+					Marshal.ReleaseComObject(rs);
+				}
+				catch(Exception e5)	//	3.7:  close部分不记log
+				{
+				}
+			}
+		}
+						
+		//<summary>从public folder中得到contentclass SQL语句 先遍历文件夹下面的文件数目 然后得到contentclass</summary>
+		private string[] GetFolderContentClasses(ADODB.Connection connection,string backupPath)
+		{
+			//	1     读取backupPath目录下文件的栏位
+			string sql="";
+			// Grouping by content class returns one row per class. Field 1 holds the class name
+			// that is collected below, and each class then becomes one query in Backup.
+			sql+=" SELECT \"DAV:visiblecount\", \"DAV:contentclass\"";
+			sql+=" FROM \""+backupPath+"\"";
+			sql+=" WHERE \"DAV:isfolder\" = False AND \"DAV:ishidden\" = False";
+			sql+=" GROUP BY \"DAV:contentclass\"";
+					
+			//	2     创建接受容器
+			ArrayList items=new System.Collections.ArrayList();
+
+			//	3     执行SQL检索
+			ADODB.Recordset rs=new	ADODB.Recordset();
+			rs.Open(sql,connection,ADODB.CursorTypeEnum.adOpenForwardOnly,LockTypeEnum.adLockUnspecified,0);
+			bool isEmpty = rs.EOF;
+
+			if(!isEmpty)
+			{
+				//	4     填充容器
+				rs.MoveFirst();
+				while(!rs.EOF)
+				{
+					// Field 1 is read by position, so it must stay in the same place as
+					// "DAV:contentclass" in the SELECT list.
+					items.Add(rs.Fields[1].Value.ToString());
+					rs.MoveNext();
+				}
+			}
+			rs.Close();
+			Marshal.ReleaseComObject(rs);//	Cp5开始：  清理战场
+			return (string[])(items.ToArray(typeof(string)));
+		}
+	}
+
+	public class MailBoxRestorer:IRestorer
+	{
+		private Session _session;
+		private Metadata _metadata;
+		private string _BackupPath;
+		private RestorerItemFailedEventHandler itemFailed;
+
+		public MailBoxRestorer()
+		{
+		}
+
+		public event RestorerItemFailedEventHandler RestoreItemFailed
+		{
+			add
+			{
+				itemFailed += value;
+			}
+			remove
+			{
+				itemFailed -= value;
+			}
+		}
+
+		public void Restore(RestoreMode mode)
+		{
+			
+		}
+
+		public void Init(string backupPath,Metadata metadata,Session session)
+		{
+			_session=session;
+			_metadata=metadata;
+			_BackupPath=backupPath;
+		}
+
+		public bool DirectoryExist()
+		{
+			DirectorySearcher searcher=new DirectorySearcher();
+			searcher.SearchRoot=_session.ActiveDirectoryObject;
+			string ename=_metadata.Href;
+			// A bare alias gets the session domain appended, so that it can match the full address
+			// stored in "mail".
+			if(ename.IndexOf("@")<0)
+			{
+				ename=ename+"@"+_session.Domain;
+			}
+			// The value is escaped before it goes into the filter, so characters such as '*' or
+			// '(' in an address cannot change how the filter is read.
+			searcher.Filter=string.Format("(&(objectClass=user)(mail={0}))",EscapeLdapFilterValue(ename));
+			SearchResult sr=searcher.FindOne();
+
+			if(sr==null)
+				return false;
+			else
+				return true;
+		}
+
+		public void CreateDirectory()
+		{
+
+			DirectorySearcher searcher=new DirectorySearcher();
+			searcher.SearchRoot=_session.ActiveDirectoryObject;
+			searcher.Filter=string.Format("(&(objectClass=user)(name={0}))",EscapeLdapFilterValue(System.Convert.ToString(_metadata.GetProperty("name"))));
+			SearchResult sr=searcher.FindOne();
+
+			if (sr==null)
+				throw new RestorerCreateDirectoryException("Can't create malbox, because user"+_metadata.GetProperty("name")+" not exist" ,"MailBox");
+
+			DirectoryEntry de=sr.GetDirectoryEntry();
+			CDOEXM.IMailboxStore mailbox=(IMailboxStore)de.NativeObject;
+			// The mailbox is created in the directory first. The store folder may only become
+			// reachable later, which is why the loop below waits for it.
+			mailbox.CreateMailbox(_session.HomeMDB);
+
+			string alias;
+			string domainName;
+			string mailBoxStorePath;
+			if(_metadata.Href.IndexOf("@")>0)
+			{
+				alias=_metadata.Href.Substring(0,_metadata.Href.IndexOf("@"));
+				domainName=_metadata.Href.Substring(_metadata.Href.IndexOf("@")+1);
+				mailBoxStorePath=string.Format("file://backofficestorage/{0}/MBX/{1}/",domainName,alias);
+			}
+			else
+			{
+				alias=_metadata.Href;
+				domainName=_session.Domain;
+				mailBoxStorePath=_session.MailBoxStorePath+"/"+_metadata.Href+"/";
+			}
+
+			de.Properties["mail"].Value=alias+"@"+domainName;
+			de.CommitChanges();
+			// The alias and address are read back from the directory after the commit, so the test
+			// mail goes to the address that was actually stored.
+			alias=de.Properties["mailnickname"].Value.ToString();
+			string newname=de.Properties["mail"].Value.ToString();
+
+			de.Close();
+
+			SmtpMail.SmtpServer=System.Environment.MachineName;   //发送服务器
+			MailMessage mail = new MailMessage();
+			mail.From=_session.User+"@"+_session.Domain;
+			mail.To=newname;
+			mail.Subject="test message";
+			mail.Fields.Add("http://schemas.microsoft.com/cdo/configuration/smtpauthenticate","1");
+			mail.Fields.Add("http://schemas.microsoft.com/cdo/configuration/sendusername",_session.User);
+			mail.Fields.Add("http://schemas.microsoft.com/cdo/configuration/sendpassword",_session.Password);
+
+			//	Pact3:  反复发送测试邮件，直到新邮箱可以访问
+			int retryCount=6;
+			bool isMailboxComplete=false;
+			while(isMailboxComplete==false)
+			{
+				//	Pact3:  重新开始访问
+				IFolder folder=new CDO.FolderClass();
+
+				try
+				{
+					// Sending a test mail first may cause the store to set up the new mailbox
+					// folder before the open below is tried.
+					SmtpMail.Send(mail);
+					System.Threading.Thread.Sleep(30000);
+					folder.DataSource.Open(mailBoxStorePath,null,ADODB.ConnectModeEnum.adModeRead,RecordCreateOptionsEnum.adFailIfNotExists,RecordOpenOptionsEnum.adOpenSource,_session.User,_session.Password);
+					isMailboxComplete=true;
+
+				}
+				catch (Exception exception)
+				{
+					if ((--retryCount)<0)
+					{
+						throw new RestorerCreateDirectoryException("Failed to create mailbox.Timeout", "mailboxPath", exception);
+						
+					}
+				}
+				finally
+				{
+					//	Pact3:  清理战场
+					Marshal.ReleaseComObject(folder);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Backslash, '*', '(', ')' and NUL are turned into hexadecimal escapes, as RFC 4515
+		/// requires for LDAP filter values; for example "a*b" becomes "a\2ab". A null value is
+		/// returned unchanged.
+		/// </summary>
+		private static string EscapeLdapFilterValue(string value)
+		{
+			if(value==null)
+				return value;
+
+			StringBuilder sb=new StringBuilder();
+			foreach(char c in value)
+			{
+				switch(c)
+				{
+					case '\\': sb.Append("\\5c"); break;
+					case '*': sb.Append("\\2a"); break;
+					case '(': sb.Append("\\28"); break;
+					case ')': sb.Append("\\29"); break;
+					case '\0': sb.Append("\\00"); break;
+					default: sb.Append(c); break;
+				}
+			}
+			return sb.ToString();
+		}
+
+		public Metadata Metadata
+		{
+			get	{return _metadata;}
+		}
+	}
+
+	//ADC：Address List Container地址簿
+	public class AddressLists : IDirectories
+	{
+		private ArrayList	_items;
+		private string		_path;
+		private Session		_session;
+		private IDirectory	_parent;
+ 
+		public AddressLists(string path,Session session,IDirectory parent)
+		{
+			_path=path;_session=session;_parent=parent;
+		}
+
+		public IDirectory this[string path]
+		{
+			get 
+			{
+				return null;	
+			}
+		}
+
+		public IDirectory Parent 
+		{ 
+			get			{ return _parent; } 
+		} 
+
+		public IEnumerator GetEnumerator()
+		{
+			// The list is rebuilt from the directory on every enumeration, so each enumeration
+			// sees the current address book containers.
+			FillFolders();
+			return _items.GetEnumerator();
+		}
+		
+		private void FillFolders()
+		{	
+			_items=new ArrayList();
+			DirectoryEntry de=new DirectoryEntry(_path,_session.User,_session.Password,AuthenticationTypes.Secure);
+			foreach(DirectoryEntry child in de.Children)
+			{
+				// Only children of the addressBookContainer class are kept, and every other child
+				// entry is skipped.
+				if("addressBookContainer"==child.SchemaClassName)
+					_items.Add(new AddressList(child.Path,_session,_parent));
+			}
+			de.Close();
+		}
+	}
+
+	public class PublicFolders : IDirectories
+	{
+		private ArrayList	_items;
+		private string		_path;
+		private Session		_session;
+		private IDirectory	_parent;
+
+		public PublicFolders(string path,Session session,IDirectory parent)
+		{
+			_path=path;_session=session;_parent=parent;
+		}
+
+		public int Count
+		{
+			get { return 0; }
+		}
+
+		public IDirectory this[string path]
+		{
+			get 
+			{
+				// The result always ends with "/", which the store expects for folder URLs. A path
+				// that opens but is not a collection raises InvalidCastException.
+				string npath=_path+path;
+				if(!npath.EndsWith("/"))
+					npath+="/";
+				
+				CDO.IItem cdoitem=new CDO.ItemClass();
+				CDO.IDataSource ds=(CDO.IDataSource)cdoitem;
+				ds.Open(npath,_session.PublicFolderConnection,ConnectModeEnum.adModeRead,RecordCreateOptionsEnum.adFailIfNotExists,RecordOpenOptionsEnum.adOpenSource,null,null);
+				if(cdoitem.IsCollection)
+				{
+					return new PublicFolder(npath,_session,_parent);
+				}
+				else
+				{
+					throw new InvalidCastException(npath + " is not a folder");
+				}
+			}
+		}
+
+		public IDirectory Parent 
+		{ 
+			get { return _parent; } 
+		} 
+
+		public IEnumerator GetEnumerator()
+		{
+			FillFolders();
+			return _items.GetEnumerator();
+		}
+
+		private void FillFolders()
+		{
+			string npath=_path;
+			// The connection is opened on the path without a trailing slash, while the query below
+			// uses the original _path as given.
+			if(npath.EndsWith("/"))
+				npath=npath.Substring(0,npath.Length-1);
+
+			ADODB.Connection con=new ADODB.Connection();
+			ADODB.Recordset rs=new ADODB.Recordset();
+			_items=new ArrayList();
+
+			try
+			{
+				con.Provider="ExoleDb.DataSource";
+				con.Open(npath,_session.User,_session.Password,0);
+
+				string sql="";
+				sql+=" SELECT \"DAV:href\"";
+				sql+=" FROM \""+_path+"\"";
+				sql+=" WHERE \"DAV:isfolder\" = true";
+
+				rs.Open(sql,con,ADODB.CursorTypeEnum.adOpenForwardOnly,LockTypeEnum.adLockUnspecified,0);
+				if(!rs.EOF)
+				{
+					rs.MoveFirst();
+					while(!rs.EOF)
+					{
+						// A "/" is added to each href so that child folders follow the same
+						// trailing-slash form as the indexer above.
+						PublicFolder f=new PublicFolder(rs.Fields[0].Value.ToString()+"/",_session,_parent);
+						_items.Add(f);
+						rs.MoveNext();
+					}
+				}
+			}
+			catch(Exception e)
+			{
+				// Any error produces an empty list instead of a partial one, so enumeration never
+				// fails.
+				_items.Clear();
+			}
+			finally
+			{
+				if(System.Convert.ToInt32(ADODB.ObjectStateEnum.adStateOpen)==con.State)
+				{
+					con.Close();
+				}
+				if(System.Convert.ToInt32(ADODB.ObjectStateEnum.adStateOpen)==rs.State)
+				{
+					rs.Close();
+				}
+				Marshal.ReleaseComObject(con);
+				Marshal.ReleaseComObject(rs);
+			}
+		}
+	}
+}
