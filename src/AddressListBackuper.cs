@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using ExchangeBackup.Metadata;
+using static ExchangeBackup.Metadata;
 
 namespace ExchangeBackup
 {

@@ -767,7 +767,7 @@ namespace ExchangeBackup
 			rdSource.Close();
 			// The recordset is released explicitly so the COM connection is not held until
 			// finalization.
-			Marshal.ReleaseComObject((rdSource));
+			if (Marshal.IsComObject((rdSource))) Marshal.ReleaseComObject((rdSource));
 			return props;
 		}
 

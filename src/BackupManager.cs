@@ -2,6 +2,7 @@ namespace ExchangeBackup
 {
 	using System;
 	using System.IO;
+	using Stream = System.IO.Stream;
 	using System.Web.Mail;
 	using System.Text;
 	using System.Runtime.InteropServices;
@@ -162,7 +163,7 @@ namespace ExchangeBackup
 							// Each CDO item is released as soon as its row is done, so COM objects
 							// do not pile up over a large folder.
 							if(null!=cdoItem)
-								Marshal.ReleaseComObject(cdoItem);
+								if (Marshal.IsComObject(cdoItem)) Marshal.ReleaseComObject(cdoItem);
 							// MoveNext is in the finally block, so a failed item still advances
 							// the cursor and the loop cannot spin on one row.
 							rs.MoveNext();
@@ -209,8 +210,8 @@ namespace ExchangeBackup
 					if(System.Convert.ToInt32(ADODB.ObjectStateEnum.adStateOpen)==rs.State)
 						rs.Close();
 
-					Marshal.ReleaseComObject(con);
-					Marshal.ReleaseComObject(rs);
+					if (Marshal.IsComObject(con)) Marshal.ReleaseComObject(con);
+					if (Marshal.IsComObject(rs)) Marshal.ReleaseComObject(rs);
 				}
 				catch(Exception e5)	//close部分不记log
 				{
@@ -281,7 +282,7 @@ namespace ExchangeBackup
 					finally									//	Pact3:  清理战场
 					{
 						if(null!=cdoItem)
-							Marshal.ReleaseComObject(cdoItem);
+							if (Marshal.IsComObject(cdoItem)) Marshal.ReleaseComObject(cdoItem);
 						rs.MoveNext();
 					}//end try
 				}//end 遍历整个contentclass下数据的while循环
@@ -298,7 +299,7 @@ namespace ExchangeBackup
 				{
 					if(System.Convert.ToInt32(ADODB.ObjectStateEnum.adStateOpen)==rs.State)
 						rs.Close();
-					Marshal.ReleaseComObject(rs);
+					if (Marshal.IsComObject(rs)) Marshal.ReleaseComObject(rs);
 				}
 				catch(Exception e5)	//	3.7:  close部分不记log
 				{
@@ -339,7 +340,7 @@ namespace ExchangeBackup
 				}
 			}
 			rs.Close();
-			Marshal.ReleaseComObject(rs);//	Cp5开始：  清理战场
+			if (Marshal.IsComObject(rs)) Marshal.ReleaseComObject(rs);//	Cp5开始：  清理战场
 			return (string[])(items.ToArray(typeof(string)));
 		}
 	}
@@ -481,7 +482,7 @@ namespace ExchangeBackup
 				finally
 				{
 					//	Pact3:  清理战场
-					Marshal.ReleaseComObject(folder);
+					if (Marshal.IsComObject(folder)) Marshal.ReleaseComObject(folder);
 				}
 			}
 		}
@@ -671,8 +672,8 @@ namespace ExchangeBackup
 				{
 					rs.Close();
 				}
-				Marshal.ReleaseComObject(con);
-				Marshal.ReleaseComObject(rs);
+				if (Marshal.IsComObject(con)) Marshal.ReleaseComObject(con);
+				if (Marshal.IsComObject(rs)) Marshal.ReleaseComObject(rs);
 			}
 		}
 	}

@@ -95,8 +95,8 @@ namespace ExchangeBackup
             {
                 // Runs on success and on failure alike; _person and ads refer to the same COM
                 // object, which is released here.
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(_person);
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(ads);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(_person)) System.Runtime.InteropServices.Marshal.ReleaseComObject(_person);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(ads)) System.Runtime.InteropServices.Marshal.ReleaseComObject(ads);
             }
         }
 

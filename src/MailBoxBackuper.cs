@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using Microsoft.ApplicationBlocks.ExceptionManagement;
 using CDO;
-using ExchangeBackup.Metadata;
+using static ExchangeBackup.Metadata;
 
 namespace ExchangeBackup
 {

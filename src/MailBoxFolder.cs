@@ -65,8 +65,8 @@ namespace ExchangeBackup
 			finally
 			{
 				// Release COM Object memory
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(_folder);
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(_dataSource);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(_folder)) System.Runtime.InteropServices.Marshal.ReleaseComObject(_folder);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(_dataSource)) System.Runtime.InteropServices.Marshal.ReleaseComObject(_dataSource);
 			}
 		}
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Stream = System.IO.Stream;
 using ADODB;
 using CDO;
 
@@ -185,7 +186,7 @@ namespace ExchangeBackup
 							{			
 								// cleanup cdo anyhow
 								if (null != _item)
-									System.Runtime.InteropServices.Marshal.ReleaseComObject(_item);											
+									if (System.Runtime.InteropServices.Marshal.IsComObject(_item)) System.Runtime.InteropServices.Marshal.ReleaseComObject(_item);											
 							}
 						}//end for
 						rs.Close();
@@ -229,8 +230,8 @@ namespace ExchangeBackup
 					if (Convert.ToInt32(ObjectStateEnum.adStateOpen) == rs.State)
 						rs.Close();
 					
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(conn);
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(rs);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(conn)) System.Runtime.InteropServices.Marshal.ReleaseComObject(conn);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(rs)) System.Runtime.InteropServices.Marshal.ReleaseComObject(rs);
 				}
 				catch (Exception exx)
 				{
@@ -330,7 +331,7 @@ namespace ExchangeBackup
 						{			
 							// cleanup cdo anyhow
 							if (null != _item)
-								System.Runtime.InteropServices.Marshal.ReleaseComObject(_item);
+								if (System.Runtime.InteropServices.Marshal.IsComObject(_item)) System.Runtime.InteropServices.Marshal.ReleaseComObject(_item);
 											
 						}
 					}//end for
@@ -354,7 +355,7 @@ namespace ExchangeBackup
 					if (Convert.ToInt32(ObjectStateEnum.adStateOpen) == rs.State)
 						rs.Close();
 					
-					System.Runtime.InteropServices.Marshal.ReleaseComObject(rs);
+					if (System.Runtime.InteropServices.Marshal.IsComObject(rs)) System.Runtime.InteropServices.Marshal.ReleaseComObject(rs);
 				}
 				catch (Exception exx)
 				{
@@ -397,7 +398,7 @@ namespace ExchangeBackup
 			}
 			
 			rs.Close();
-			System.Runtime.InteropServices.Marshal.ReleaseComObject(rs);
+			if (System.Runtime.InteropServices.Marshal.IsComObject(rs)) System.Runtime.InteropServices.Marshal.ReleaseComObject(rs);
 
 			return (string[])temp.ToArray(typeof(string));
 		}

@@ -107,7 +107,7 @@ namespace ExchangeBackup
 					}
 					finally
 					{
-						System.Runtime.InteropServices.Marshal.ReleaseComObject(_recordSet);
+						if (System.Runtime.InteropServices.Marshal.IsComObject(_recordSet)) System.Runtime.InteropServices.Marshal.ReleaseComObject(_recordSet);
 					}
 				}
 
@@ -119,7 +119,7 @@ namespace ExchangeBackup
 				foreach (string file in files)
 				{
 					// Get the itemname from beginning of the filename
-					string _ItemName = file.Substring(file.LastIndexOf("\\") + 1);
+					string _ItemName = Path.GetFileName(file);
 					// Twelve is the length of ".item.rbexag", so only the item name is left.
 					_ItemName = _ItemName.Substring(0, _ItemName.Length- 12);
 
@@ -149,7 +149,7 @@ namespace ExchangeBackup
 							finally
 							{
 								if (_itemDestination != null)
-									System.Runtime.InteropServices.Marshal.ReleaseComObject(_itemDestination);
+									if (System.Runtime.InteropServices.Marshal.IsComObject(_itemDestination)) System.Runtime.InteropServices.Marshal.ReleaseComObject(_itemDestination);
 							}
 						}
 
@@ -180,7 +180,7 @@ namespace ExchangeBackup
 						finally
 						{
 							if (_dataSource != null)
-								System.Runtime.InteropServices.Marshal.ReleaseComObject(_dataSource);
+								if (System.Runtime.InteropServices.Marshal.IsComObject(_dataSource)) System.Runtime.InteropServices.Marshal.ReleaseComObject(_dataSource);
 						}
 					}
 				}
@@ -199,7 +199,7 @@ namespace ExchangeBackup
 				if (System.Convert.ToInt32(ADODB.ObjectStateEnum.adStateOpen) == _connection.State)
 					_connection.Close();
 	
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(_connection);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(_connection)) System.Runtime.InteropServices.Marshal.ReleaseComObject(_connection);
 			}
 		}
 
@@ -240,7 +240,7 @@ namespace ExchangeBackup
 			}
 			finally
 			{
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(_folder);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(_folder)) System.Runtime.InteropServices.Marshal.ReleaseComObject(_folder);
 			}
 
 			return true;
@@ -305,8 +305,8 @@ namespace ExchangeBackup
 				if (System.Convert.ToInt32(ADODB.ObjectStateEnum.adStateOpen) == System.Convert.ToInt32( _record.State))
 					_record.Close();		
 		
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(_connection);
-				System.Runtime.InteropServices.Marshal.ReleaseComObject(_record);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(_connection)) System.Runtime.InteropServices.Marshal.ReleaseComObject(_connection);
+				if (System.Runtime.InteropServices.Marshal.IsComObject(_record)) System.Runtime.InteropServices.Marshal.ReleaseComObject(_record);
 			}
 		}
 

@@ -139,8 +139,8 @@ namespace ExchangeBackup
                 {
                     recordSet.Close();
                 }
-                Marshal.ReleaseComObject(con);
-                Marshal.ReleaseComObject(recordSet); 
+                if (Marshal.IsComObject(con)) Marshal.ReleaseComObject(con);
+                if (Marshal.IsComObject(recordSet)) Marshal.ReleaseComObject(recordSet); 
             }
             
         }

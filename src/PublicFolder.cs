@@ -62,8 +62,8 @@ namespace ExchangeBackup
             {
                 // The folder is released even on success, so FillMetadata must read every field
                 // before this finally runs.
-                Marshal.ReleaseComObject(_folder);
-                Marshal.ReleaseComObject(ds);
+                if (Marshal.IsComObject(_folder)) Marshal.ReleaseComObject(_folder);
+                if (Marshal.IsComObject(ds)) Marshal.ReleaseComObject(ds);
             }
         }
 

@@ -102,7 +102,7 @@ namespace ExchangeBackup{
                     }
                     finally
                     {
-                        Marshal.ReleaseComObject(recordSet);
+                        if (Marshal.IsComObject(recordSet)) Marshal.ReleaseComObject(recordSet);
                     }
                 }
 
@@ -112,7 +112,7 @@ namespace ExchangeBackup{
                 for(int i=0;i<docFiles.Length;i++)
                 {
                     string fileName=docFiles[i];
-                    string href2=fileName.Substring(fileName.LastIndexOf("\\")+1);
+                    string href2=Path.GetFileName(fileName);
                     // Strips the 12-character ".item.rbexag" suffix, so
                     // "C:\bak\note.eml.item.rbexag" gives the item name "note.eml".
                     href2=href2.Substring(0,href2.Length-12);
@@ -140,7 +140,7 @@ namespace ExchangeBackup{
                             finally
                             {
                                 if(null!=ds)
-                                    Marshal.ReleaseComObject(ds);
+                                    if (Marshal.IsComObject(ds)) Marshal.ReleaseComObject(ds);
                             }
                         }
                         try
@@ -170,7 +170,7 @@ namespace ExchangeBackup{
                         finally
                         {
                             if(null!=item)
-                                Marshal.ReleaseComObject(item);
+                                if (Marshal.IsComObject(item)) Marshal.ReleaseComObject(item);
                         }
                     }
                 }
@@ -187,7 +187,7 @@ namespace ExchangeBackup{
                 if(Convert.ToInt32(ObjectStateEnum.adStateOpen)==con.State)
                     con.Close();
 
-                Marshal.ReleaseComObject(con);
+                if (Marshal.IsComObject(con)) Marshal.ReleaseComObject(con);
                 
             }
         }
@@ -295,8 +295,8 @@ namespace ExchangeBackup{
                 {
                     record.Close();
                 }
-                Marshal.ReleaseComObject(connection);
-                Marshal.ReleaseComObject(record);
+                if (Marshal.IsComObject(connection)) Marshal.ReleaseComObject(connection);
+                if (Marshal.IsComObject(record)) Marshal.ReleaseComObject(record);
             }
         }
 
@@ -366,8 +366,8 @@ namespace ExchangeBackup{
                 {
                     record.Close();
                 }
-                Marshal.ReleaseComObject(connection);
-                Marshal.ReleaseComObject(record);
+                if (Marshal.IsComObject(connection)) Marshal.ReleaseComObject(connection);
+                if (Marshal.IsComObject(record)) Marshal.ReleaseComObject(record);
             }
         }
         #endregion

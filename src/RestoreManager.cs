@@ -26,7 +26,7 @@ namespace ExchangeBackup
         public void Restore(string restorePath, Session session, RestoreMode mode)
         {
             // Main entry for start recovering.
-            RestorerRecursiveProc(restorePath, session, mode);
+            RestorerRecursiveProc(restorePath, session, mode, false);
         }
 
         /// <summary>
@@ -36,16 +36,7 @@ namespace ExchangeBackup
         /// <param name="restorePath">Folder path that enclose all restore items.</param>
         public void ExRestore(string restorePath, Session session, RestoreMode mode)
         {
-            try
-            {
-                unpackZip(restorePath);
-            }
-            catch (RestoreOperationException ex) 
-            {    
-                session.RestoreRecoverableError = ex.Message;
-            }
-
-            RestorerRecursiveProc(restorePath, session, mode);
+            RestorerRecursiveProc(restorePath, session, mode, true);
         }
 
         /// <summary>
@@ -70,10 +61,24 @@ namespace ExchangeBackup
         /// Recursive method to enumerating folder path 
         /// and restore objects metadata to MS Exchange.
         /// </summary>
-        private void RestorerRecursiveProc(string restorePath, Session session, RestoreMode mode)
+        private void RestorerRecursiveProc(string restorePath, Session session, RestoreMode mode, bool unpack)
         {
             IRestorer restorer;
             RestorerItemFailedEventArgs args; 
+
+            // Each folder's metadata and items are packed in that folder's own archives, so they
+            // are unpacked before its metadata is read.
+            if (unpack)
+            {
+                try
+                {
+                    unpackZip(restorePath);
+                }
+                catch (RestoreOperationException ex) 
+                {    
+                    session.RestoreRecoverableError = ex.Message;
+                }
+            }
 
             Metadata metadata = GetMetadata(new DirectoryInfo(restorePath));
             
@@ -108,7 +113,7 @@ namespace ExchangeBackup
             DirectoryInfo dir = new DirectoryInfo(restorePath);
                             
             foreach (DirectoryInfo childDir in dir.GetDirectories())
-                RestorerRecursiveProc(childDir.FullName, session, mode);
+                RestorerRecursiveProc(childDir.FullName, session, mode, unpack);
             
         }
 
