@@ -1,0 +1,65 @@
+using System;
+using System.Threading;
+using Xunit;
+
+namespace ExchangeBackup.Tests
+{
+	public class BrowseTests
+	{
+		[Fact]
+		public void ListsMailboxesOfUsersWithAHomeDatabase()
+		{
+			Session session = TestEnvironment.OpenFresh();
+
+			string[] nodes = session.GetNodes("MailBoxes", "");
+
+			Assert.Equal(new[] { "administrator", "alice", "bob" }, Sorted(nodes));
+		}
+
+		[Fact]
+		public void ListsFoldersDownAPathInTheBackground()
+		{
+			Session session = TestEnvironment.OpenFresh();
+
+			session.GetChildNodes("MailBoxes", "alice");
+			while (session.isProcessRunning)
+				Thread.Sleep(50);
+			string[] folders = session.getNodeList;
+			session.GetChildNodes("MailBoxes", "alice/Inbox");
+			while (session.isProcessRunning)
+				Thread.Sleep(50);
+
+			Assert.Equal(new[] { "Contacts", "Inbox", "Sent Items" }, Sorted(folders));
+			Assert.Equal(new[] { "Projects" }, session.getNodeList);
+			Assert.Equal("", session.SessionError);
+		}
+
+		[Fact]
+		public void ListsPublicFoldersAndAddressLists()
+		{
+			Session session = TestEnvironment.OpenFresh();
+
+			Assert.Equal(new[] { "Marketing", "Support" }, Sorted(session.GetNodes("Public Folders", "")));
+			Assert.Equal(new[] { "Campaigns" }, session.GetNodes("Public Folders", "Marketing"));
+			Assert.Equal(new[] { "All Contacts", "All Users" }, Sorted(session.GetNodes("Address Lists", "")));
+		}
+
+		[Fact]
+		public void ReportsEmptyAndMissingNodes()
+		{
+			Session session = TestEnvironment.OpenFresh();
+
+			Assert.Equal(new[] { "No Objects Found" }, session.GetNodes("MailBoxes", "alice/Sent Items"));
+			Assert.Equal(new[] { "No Objects Found" }, session.GetNodes("Address Lists", "All Users"));
+			Assert.Equal(new[] { "Error in Opening Object" }, session.GetNodes("MailBoxes", "nobody/Inbox"));
+			Assert.NotEqual("", session.SessionError);
+		}
+
+		static string[] Sorted(string[] nodes)
+		{
+			string[] copy = (string[])nodes.Clone();
+			Array.Sort(copy, StringComparer.Ordinal);
+			return copy;
+		}
+	}
+}
