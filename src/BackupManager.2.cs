@@ -583,8 +583,9 @@ namespace ExchangeBackup
 			string strCompareFile="";
 			string strSQLQry="";
 			watchLimit = IncrementScanLimit;
-			//replace temp path with source path in selection string
-			_srcPath=unAppendBS(itemName.Replace(_TempPath,""));
+			//replace temp path with source path in selection string; '/' is taken as '\', since a
+			//DirectoryInfo under Mono gives its FullName with '/'
+			_srcPath=unAppendBS(itemName.Replace('/','\\').Replace(_TempPath.Replace('/','\\'),""));
 			strCompareFile = PrepareCompareString(_srcPath);
 			marker = "Search for previous records: " + strCompareFile;
 			// With ForceFull set no lookup is done and null is returned, which callers treat as a

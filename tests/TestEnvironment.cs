@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
+using System.Threading;
 using ExchangeBackup;
 
 namespace ExchangeBackup.Tests
@@ -67,6 +70,69 @@ namespace ExchangeBackup.Tests
 				File.Copy(file, Path.Combine(to, Path.GetFileName(file)), true);
 			foreach (string dir in Directory.GetDirectories(from))
 				Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
+		}
+
+		/// <summary>
+		/// Backs up as the client does: initiateBackup, then polling until the thread ends.
+		/// </summary>
+		public static void Backup(Session session, string type, string node, string backupPath, bool overwrite,
+			string mdbPath = "", string excludeList = "")
+		{
+			session.initiateBackup(type, node, "", backupPath, backupPath, overwrite, 1, mdbPath, excludeList);
+			while (session.isBackupRunning)
+				Thread.Sleep(50);
+		}
+
+		public static void Restore(Session session, string path, bool overwrite)
+		{
+			session.initiateRestore(path, overwrite);
+			while (session.isRestoreRunning)
+				Thread.Sleep(50);
+		}
+
+		/// <summary>
+		/// The dated archives that a backup left in one folder of the backup.
+		/// </summary>
+		public static string[] Archives(string folder)
+		{
+			List<string> archives = new List<string>();
+			foreach (string file in Directory.GetFiles(folder, "*.rbexag"))
+				if (Path.GetFileName(file).Contains("@"))
+					archives.Add(file);
+			return archives.ToArray();
+		}
+
+		/// <summary>
+		/// The entries of a zip file, name to bytes, in their order.
+		/// </summary>
+		public static List<KeyValuePair<string, byte[]>> Entries(Stream zip)
+		{
+			List<KeyValuePair<string, byte[]>> entries = new List<KeyValuePair<string, byte[]>>();
+			using (ZipArchive archive = new ZipArchive(zip, ZipArchiveMode.Read))
+			{
+				foreach (ZipArchiveEntry entry in archive.Entries)
+				{
+					MemoryStream bytes = new MemoryStream();
+					using (Stream s = entry.Open())
+						s.CopyTo(bytes);
+					entries.Add(new KeyValuePair<string, byte[]>(entry.FullName, bytes.ToArray()));
+				}
+			}
+			return entries;
+		}
+
+		public static Dictionary<string, byte[]> ArchiveContents(string folder)
+		{
+			Dictionary<string, byte[]> contents = new Dictionary<string, byte[]>();
+			foreach (string archive in Archives(folder))
+				foreach (KeyValuePair<string, byte[]> entry in Entries(File.OpenRead(archive)))
+					contents[entry.Key] = entry.Value;
+			return contents;
+		}
+
+		public static Metadata ItemMetadata(byte[] itemZip)
+		{
+			return (Metadata)Metadata.MetadataSerializer.Deserialize(new MemoryStream(Entries(new MemoryStream(itemZip))[1].Value));
 		}
 
 		public static void Run(string program, string arguments)

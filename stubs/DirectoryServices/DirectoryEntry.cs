@@ -150,15 +150,11 @@ namespace System.DirectoryServices
 			{
 				throw Ldap.Error(e);
 			}
-			finally
-			{
-				conn.Disconnect();
-			}
 			// Read back from the directory at the next use.
 			properties = null;
 		}
 
-		// Nothing is held open: every operation has its own connection.
+		// Nothing is held by the entry: connections are shared (see Ldap.Connect).
 		public void Close()
 		{
 		}
@@ -166,10 +162,9 @@ namespace System.DirectoryServices
 		// Looks the entry up anonymously (slapd lets anyone read).
 		public static bool Exists(string path)
 		{
-			LdapConnection conn = Ldap.Connect(null, null);
 			try
 			{
-				Ldap.Search(conn, Ldap.PathToDN(path), LdapConnection.SCOPE_BASE, "(objectClass=*)", new string[] { "1.1" });
+				Ldap.Search(Ldap.Connect(null, null), Ldap.PathToDN(path), LdapConnection.SCOPE_BASE, "(objectClass=*)", new string[] { "1.1" });
 				return true;
 			}
 			catch (System.Runtime.InteropServices.COMException e)
@@ -178,24 +173,12 @@ namespace System.DirectoryServices
 					return false;
 				throw;
 			}
-			finally
-			{
-				conn.Disconnect();
-			}
 		}
 
 		// Searches with this entry's credentials.
 		internal ArrayList Search(string baseDn, int scope, string filter, string[] attributes)
 		{
-			LdapConnection conn = Connect();
-			try
-			{
-				return Ldap.Search(conn, baseDn, scope, filter, attributes);
-			}
-			finally
-			{
-				conn.Disconnect();
-			}
+			return Ldap.Search(Connect(), baseDn, scope, filter, attributes);
 		}
 
 		// Takes the properties and the class from an entry read from the server.

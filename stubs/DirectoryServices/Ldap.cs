@@ -3,6 +3,7 @@
 // ADSI_LDAP_SERVER (host:port, default 127.0.0.1:389) is the directory server of a serverless path.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text;
 using Novell.Directory.Ldap;
@@ -13,6 +14,11 @@ namespace System.DirectoryServices
 	{
 		// What an entry loads: its attributes and the structural class (for SchemaClassName).
 		internal static readonly string[] EntryAttributes = { "*", "structuralObjectClass" };
+
+		// Open connections, one per server and bind, shared by every entry: Novell.Directory.Ldap
+		// stops a connection's reader thread with Thread.Abort on Disconnect, which Mono 6.8 can fail
+		// on with a runtime assertion, so connections are kept rather than disconnected.
+		static readonly Dictionary<string, LdapConnection> connections = new Dictionary<string, LdapConnection>();
 
 		// Connects to the directory server and binds as bindDn, or anonymously when it is null.
 		internal static LdapConnection Connect(string bindDn, string password)
@@ -31,7 +37,14 @@ namespace System.DirectoryServices
 				host = server.Substring(0, colon);
 				port = int.Parse(server.Substring(colon + 1));
 			}
-			LdapConnection conn = new LdapConnection();
+			string key = server + "\n" + bindDn + "\n" + password;
+			LdapConnection conn;
+			lock (connections)
+			{
+				if (connections.TryGetValue(key, out conn) && conn.Connected)
+					return conn;
+			}
+			conn = new LdapConnection();
 			try
 			{
 				conn.Connect(host, port);
@@ -40,10 +53,10 @@ namespace System.DirectoryServices
 			}
 			catch (LdapException e)
 			{
-				if (conn.Connected)
-					conn.Disconnect();
 				throw Error(e);
 			}
+			lock (connections)
+				connections[key] = conn;
 			return conn;
 		}
 
@@ -71,19 +84,11 @@ namespace System.DirectoryServices
 			if (user.IndexOf('=') >= 0)
 				return user;
 			string value = EscapeFilter(user);
-			LdapConnection conn = Connect(null, null);
-			try
-			{
-				ArrayList found = Search(conn, DomainOf(entryDn), LdapConnection.SCOPE_SUB,
-					"(|(sAMAccountName=" + value + ")(userPrincipalName=" + value + "))", new string[] { "1.1" });
-				if (found.Count == 0)
-					throw new COMException("Logon failure: unknown user name or bad password.", unchecked((int)0x8007052E));
-				return ((LdapEntry)found[0]).DN;
-			}
-			finally
-			{
-				conn.Disconnect();
-			}
+			ArrayList found = Search(Connect(null, null), DomainOf(entryDn), LdapConnection.SCOPE_SUB,
+				"(|(sAMAccountName=" + value + ")(userPrincipalName=" + value + "))", new string[] { "1.1" });
+			if (found.Count == 0)
+				throw new COMException("Logon failure: unknown user name or bad password.", unchecked((int)0x8007052E));
+			return ((LdapEntry)found[0]).DN;
 		}
 
 		// The exception ADSI raises for an LDAP result code.

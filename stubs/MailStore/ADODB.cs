@@ -405,6 +405,9 @@ namespace ADODB
 		internal bool Extendable;
 		internal bool NoRecord;
 		internal Action OnUpdate;
+		// An opened item lists the properties of its schema; MAPI properties
+		// (http://schemas.microsoft.com/mapi/...) are reached by their names only.
+		internal bool SchemaOnly;
 
 		public int Count
 		{
@@ -449,7 +452,7 @@ namespace ADODB
 
 		public IEnumerator GetEnumerator()
 		{
-			return Items.GetEnumerator();
+			return Items.FindAll(f => !SchemaOnly || !f.Name.StartsWith("http://schemas.microsoft.com/mapi/")).GetEnumerator();
 		}
 
 		internal FieldItem Find(string name)

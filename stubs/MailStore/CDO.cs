@@ -121,6 +121,7 @@ namespace CDO
 			Location l = Store.LocateExisting(SourceURL);
 			fields = Store.ReadFields(l);
 			fields.Extendable = true;
+			fields.SchemaOnly = true;
 			fields.OnUpdate = delegate { Store.WriteFields(l, fields); };
 			location = l;
 			connection = ActiveConnection;

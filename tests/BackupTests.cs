@@ -1,0 +1,230 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Mono.Data.Sqlite;
+using Xunit;
+
+namespace ExchangeBackup.Tests
+{
+	public class BackupTests
+	{
+		static readonly string[] InboxItems = { "Lunch on Friday.EML.item.rbexag", "Quarterly report.EML.item.rbexag", "Welcome.EML.item.rbexag" };
+
+		[Fact]
+		public void BacksUpAMailboxIntoArchivesPerFolder()
+		{
+			Session session = TestEnvironment.OpenFresh();
+			string bk = TestEnvironment.NewFolder();
+
+			TestEnvironment.Backup(session, "MailBoxes", "alice", bk, false);
+
+			Assert.True(session.isBackupSuccess, session.SessionError);
+			Assert.False(session.hasBackupErrors, session.BackupErrorMessage);
+			Assert.Contains("BType: Full", session.getBackupInfo());
+			Assert.Single(TestEnvironment.Archives(bk));
+			Metadata mailbox = (Metadata)Metadata.MetadataSerializer.Deserialize(new MemoryStream(TestEnvironment.ArchiveContents(bk)["directory.metadata.rbexag"]));
+			Assert.Equal("MailBox", mailbox.ContentType);
+			Assert.Equal("alice", mailbox.Href);
+
+			Dictionary<string, byte[]> inbox = TestEnvironment.ArchiveContents(Path.Combine(bk, "Inbox"));
+			Assert.Equal(new[] { "directory.metadata.rbexag" }.Concat(InboxItems).OrderBy(n => n), inbox.Keys.OrderBy(n => n));
+			List<KeyValuePair<string, byte[]>> item = TestEnvironment.Entries(new MemoryStream(inbox["Welcome.EML.item.rbexag"]));
+			Assert.Equal("Welcome.EML", item[0].Key);
+			Assert.Equal(File.ReadAllBytes(TestEnvironment.StorePath("MBX", "alice", "Inbox", "Welcome.EML")), item[0].Value);
+			Assert.Equal("directory.metadata", item[1].Key);
+			Metadata metadata = TestEnvironment.ItemMetadata(inbox["Welcome.EML.item.rbexag"]);
+			Assert.Equal("urn:content-classes:message", metadata.ContentClass);
+			Assert.Equal("IPM.Note", metadata.MapiClass);
+
+			Assert.Single(TestEnvironment.Archives(Path.Combine(bk, "Inbox", "Projects")));
+			Assert.Single(TestEnvironment.Archives(Path.Combine(bk, "Sent Items")));
+			Assert.Equal(4, session.ObjectCount);
+		}
+
+		[Fact]
+		public void BacksUpAFolderByItsPath()
+		{
+			Session session = TestEnvironment.OpenFresh();
+			string bk = TestEnvironment.NewFolder();
+			session.OverwriteMode = true;
+
+			Assert.True(session.startBackup("MailBoxes", "alice\\Inbox", "", bk), session.SessionError);
+
+			Dictionary<string, byte[]> inbox = TestEnvironment.ArchiveContents(bk);
+			Assert.Equal(4, inbox.Count);
+			Metadata folder = (Metadata)Metadata.MetadataSerializer.Deserialize(new MemoryStream(inbox["directory.metadata.rbexag"]));
+			Assert.Equal("/alice/Inbox/", folder.Href);
+			Assert.Equal("MailBox", folder.Parent.ContentType);
+			Assert.Single(TestEnvironment.Archives(Path.Combine(bk, "Projects")));
+			Assert.False(Directory.Exists(Path.Combine(bk, "Sent Items")));
+		}
+
+		[Fact]
+		public void AppendAddsAnArchiveAndOverwriteStartsOver()
+		{
+			Session session = TestEnvironment.OpenFresh();
+			string bk = TestEnvironment.NewFolder();
+
+			TestEnvironment.Backup(session, "MailBoxes", "alice", bk, false);
+			Thread.Sleep(1100);
+			TestEnvironment.Backup(session, "MailBoxes", "alice", bk, false);
+			Assert.Equal(2, TestEnvironment.Archives(Path.Combine(bk, "Inbox")).Length);
+
+			Thread.Sleep(1100);
+			TestEnvironment.Backup(session, "MailBoxes", "alice", bk, true);
+			Assert.Single(TestEnvironment.Archives(Path.Combine(bk, "Inbox")));
+			Assert.True(session.isBackupSuccess, session.SessionError);
+		}
+
+		[Fact]
+		public void SkipsExcludedFolders()
+		{
+			Session session = TestEnvironment.OpenFresh();
+			string bk = TestEnvironment.NewFolder();
+
+			TestEnvironment.Backup(session, "MailBoxes", "alice", bk, false, "", "Sent Items:bob");
+
+			Assert.True(session.isBackupSuccess, session.SessionError);
+			Assert.False(Directory.Exists(Path.Combine(bk, "Sent Items")));
+			Assert.Single(TestEnvironment.Archives(Path.Combine(bk, "Inbox")));
+		}
+
+		[Fact]
+		public void BacksUpEveryPublicFolderAndAddressList()
+		{
+			Session session = TestEnvironment.OpenFresh();
+			string publicBackup = TestEnvironment.NewFolder();
+			string listBackup = TestEnvironment.NewFolder();
+
+			TestEnvironment.Backup(session, "Public Folders", "", publicBackup, false);
+			Assert.True(session.isBackupSuccess, session.SessionError);
+			TestEnvironment.Backup(session, "Address Lists", "", listBackup, false);
+			Assert.True(session.isBackupSuccess, session.SessionError);
+
+			Assert.Contains("Spring campaign.EML.item.rbexag", TestEnvironment.ArchiveContents(Path.Combine(publicBackup, "Marketing")).Keys);
+			Assert.Contains("Trade fair.EML.item.rbexag", TestEnvironment.ArchiveContents(Path.Combine(publicBackup, "Marketing", "Campaigns")).Keys);
+			Assert.Single(TestEnvironment.Archives(Path.Combine(publicBackup, "Support")));
+			Metadata list = (Metadata)Metadata.MetadataSerializer.Deserialize(new MemoryStream(
+				TestEnvironment.ArchiveContents(Path.Combine(listBackup, "All Users"))["directory.metadata.rbexag"]));
+			Assert.Equal("CN=All Users", list.Href);
+			Assert.Equal("All Users", list.GetProperty("displayName"));
+			Assert.Single(TestEnvironment.Archives(Path.Combine(listBackup, "All Contacts")));
+			Assert.Equal(2, session.ObjectDoneCount);
+		}
+
+		[Fact]
+		public void KeepsTheMembersOfADistributionList()
+		{
+			Session session = TestEnvironment.OpenFresh();
+			string bk = TestEnvironment.NewFolder();
+
+			TestEnvironment.Backup(session, "MailBoxes", "alice\\Contacts", bk, false);
+
+			Assert.False(session.hasBackupErrors, session.BackupErrorMessage);
+			Metadata team = TestEnvironment.ItemMetadata(TestEnvironment.ArchiveContents(bk)["Team.EML.item.rbexag"]);
+			Assert.Equal("urn:content-classes:group", team.ContentClass);
+			string members = team.GetProperty("http://schemas.microsoft.com/mapi/dlmembers");
+			Assert.Contains("Ym9iQGV4YW1wbGUuY29t", members);
+			Assert.Contains("Y2Fyb2xAZXhhbXBsZS5jb20=", members);
+		}
+
+		[Fact]
+		public void IncrementalFromTheCatalogTakesOnlyNewerItems()
+		{
+			Session session = TestEnvironment.OpenFresh();
+			string bk = TestEnvironment.NewFolder();
+			AgeInboxExceptWelcome();
+			string mdb = Path.Combine(TestEnvironment.NewFolder(), "Backup.mdb");
+			using (SqliteConnection db = new SqliteConnection("Data Source=" + mdb))
+			{
+				db.Open();
+				Execute(db, "CREATE TABLE Catalog (ID INTEGER, SetNameID INTEGER, File TEXT, Size INTEGER, Attributes INTEGER, DateStamp TEXT, TrfResult INTEGER, Path TEXT, Filename TEXT)");
+				Execute(db, "INSERT INTO Catalog VALUES (1, 1, 'Inbox', 10, 0, '2024-01-01', 0, 'x', 'Inbox1@2024&#4501&#4501T00&#5800&#5800Z.rbexag')");
+				Execute(db, "INSERT INTO Catalog VALUES (2, 1, 'Inbox', 10, 0, '2025-01-01', 1, 'x', 'Inbox1@2025&#4501&#4501T00&#5800&#5800Z.rbexag')");
+			}
+
+			TestEnvironment.Backup(session, "MailBoxes", "alice", bk + "\\", false, mdb);
+
+			Assert.Equal(new[] { "Welcome.EML.item.rbexag", "directory.metadata.rbexag" },
+				TestEnvironment.ArchiveContents(Path.Combine(bk, "Inbox")).Keys.OrderBy(n => n, StringComparer.Ordinal));
+			Assert.Equal(2, TestEnvironment.ArchiveContents(Path.Combine(bk, "Inbox", "Projects")).Count);
+		}
+
+		[Fact]
+		public void IncrementalFromTheIniFileTakesOnlyNewerItems()
+		{
+			Session session = TestEnvironment.OpenFresh();
+			string bk = TestEnvironment.NewFolder();
+			AgeInboxExceptWelcome();
+			string agent = TestEnvironment.NewFolder();
+			File.WriteAllText(Path.Combine(agent, "ExchIncremental.ini"), "[Inbox]\r\nDate=2024-01-01T00:00:00\r\n[Sent Items]\r\nDate=2030-01-01T00:00:00\r\n");
+
+			TestEnvironment.Backup(session, "MailBoxes", "alice", bk + "\\", false, Path.Combine(agent, "Backup.mdb"));
+
+			Assert.Equal(new[] { "Welcome.EML.item.rbexag", "directory.metadata.rbexag" },
+				TestEnvironment.ArchiveContents(Path.Combine(bk, "Inbox")).Keys.OrderBy(n => n, StringComparer.Ordinal));
+			Assert.Equal(new[] { "directory.metadata.rbexag" }, TestEnvironment.ArchiveContents(Path.Combine(bk, "Sent Items")).Keys);
+			Assert.Contains("BType: Incremental(email/items after 2030-01-01T00:00:00)", session.getBackupInfo());
+		}
+
+		[Fact]
+		public void ReportsAFailingFolderAndGoesOn()
+		{
+			Session session = TestEnvironment.OpenFresh();
+			string bk = TestEnvironment.NewFolder();
+			File.WriteAllText(TestEnvironment.StorePath("MBX", "alice", "Inbox", ".Welcome.EML.props"), "DAV:ishidden\tbool\tperhaps\n");
+
+			TestEnvironment.Backup(session, "MailBoxes", "alice", bk, false);
+
+			Assert.True(session.hasBackupErrors);
+			Assert.Contains("Inbox", session.BackupErrorMessage);
+			Assert.Single(TestEnvironment.Archives(Path.Combine(bk, "Sent Items")));
+			Assert.Single(TestEnvironment.Archives(Path.Combine(bk, "Contacts")));
+		}
+
+		[Fact]
+		public void CancelStopsARunningBackup()
+		{
+			Session session = TestEnvironment.OpenFresh();
+			string bk = TestEnvironment.NewFolder();
+
+			session.initiateBackup("MailBoxes", "", "", bk, bk, false, 1, "", "");
+			while (session.ObjectCount == 0)
+				Thread.Sleep(5);
+			session.cancelBackup();
+
+			Assert.False(session.isBackupRunning);
+			Assert.False(session.isBackupSuccess);
+		}
+
+		[Fact]
+		public void OlderEntryBacksUpTheWholeTreeUnpacked()
+		{
+			Session session = TestEnvironment.OpenFresh();
+			string bk = TestEnvironment.NewFolder();
+			MailBox alice = new MailBox("alice@example.com", session, null);
+
+			new BackupManager().Backup(bk + "\\", alice, BackupMode.Append, "All");
+
+			foreach (string item in InboxItems)
+				Assert.True(File.Exists(Path.Combine(bk, "alice", "Inbox", item)), item);
+			Assert.True(File.Exists(Path.Combine(bk, "alice", "Inbox", "Projects", "Project kickoff.EML.item.rbexag")));
+			Assert.True(File.Exists(Path.Combine(bk, "alice", "directory.metadata.rbexag")));
+			Assert.Empty(TestEnvironment.Archives(Path.Combine(bk, "alice", "Inbox")));
+		}
+
+		static void AgeInboxExceptWelcome()
+		{
+			foreach (string name in new[] { "Lunch on Friday.EML", "Quarterly report.EML" })
+				File.SetLastWriteTimeUtc(TestEnvironment.StorePath("MBX", "alice", "Inbox", name), new DateTime(2020, 1, 1));
+		}
+
+		static void Execute(SqliteConnection db, string sql)
+		{
+			using (SqliteCommand command = new SqliteCommand(sql, db))
+				command.ExecuteNonQuery();
+		}
+	}
+}
