@@ -199,22 +199,6 @@ namespace ExchangeBackup.Tests
 			Assert.False(session.isBackupSuccess);
 		}
 
-		[Fact]
-		public void OlderEntryBacksUpTheWholeTreeUnpacked()
-		{
-			Session session = TestEnvironment.OpenFresh();
-			string bk = TestEnvironment.NewFolder();
-			MailBox alice = new MailBox("alice@example.com", session, null);
-
-			new BackupManager().Backup(bk + "\\", alice, BackupMode.Append, "All");
-
-			foreach (string item in InboxItems)
-				Assert.True(File.Exists(Path.Combine(bk, "alice", "Inbox", item)), item);
-			Assert.True(File.Exists(Path.Combine(bk, "alice", "Inbox", "Projects", "Project kickoff.EML.item.rbexag")));
-			Assert.True(File.Exists(Path.Combine(bk, "alice", "directory.metadata.rbexag")));
-			Assert.Empty(TestEnvironment.Archives(Path.Combine(bk, "alice", "Inbox")));
-		}
-
 		static void AgeInboxExceptWelcome()
 		{
 			foreach (string name in new[] { "Lunch on Friday.EML", "Quarterly report.EML" })

@@ -56,6 +56,11 @@ namespace Xceed.Zip
 			{
 				throw new NotSupportedException("A ZipArchive is stored only in a DiskFile.");
 			}
+			// An existing file is read as an archive at once, so one that is not a zip fails here.
+			if (File.Exists(this.file.FullName))
+			{
+				ZipFile.OpenRead(this.file.FullName).Dispose();
+			}
 		}
 
 		public override string Name
