@@ -131,6 +131,46 @@ namespace ExchangeBackup.Tests
 		}
 
 		[Fact]
+		public void KeepsTheMapiPropertiesOfATask()
+		{
+			Session session = TestEnvironment.OpenFresh();
+			string bk = TestEnvironment.NewFolder();
+			string status = "http://schemas.microsoft.com/mapi/id/{00062003-0000-0000-C000-000000000046}/0x00008101";
+			File.WriteAllText(TestEnvironment.StorePath("MBX", "alice", "Inbox", "Call Bob.EML"), "Subject: Call Bob\r\n\r\n");
+			File.WriteAllText(TestEnvironment.StorePath("MBX", "alice", "Inbox", ".Call Bob.EML.props"),
+				"DAV:contentclass\tstring\turn:content-classes:task\n"
+				+ "http://schemas.microsoft.com/exchange/outlookmessageclass\tstring\tIPM.Task\n"
+				+ "urn:schemas:httpmail:subject\tstring\tCall Bob\n"
+				+ status + "\tint\t2\n");
+
+			TestEnvironment.Backup(session, "MailBoxes", "alice\\Inbox", bk, false);
+
+			Metadata task = TestEnvironment.ItemMetadata(TestEnvironment.ArchiveContents(bk)["Call Bob.EML.item.rbexag"]);
+			Assert.Equal("urn:content-classes:task", task.ContentClass);
+			Assert.Equal("IPM.Task", task.MapiClass);
+			Assert.Equal("2", task.GetProperty(status));
+			Assert.Equal("Call Bob", task.GetProperty("urn:schemas:httpmail:subject"));
+			Assert.Null(task.GetProperty("DAV:href"));
+			Assert.Null(task.GetProperty("DAV:ishidden"));
+		}
+
+		[Fact]
+		public void FolderQueryFollowsContentClassAndDate()
+		{
+			string task = BackupManager.GetFolderQuery("file://./backofficestorage/example.com/MBX/alice/Tasks", "urn:content-classes:task", false, "2024-01-01T00:00:00Z");
+			string message = BackupManager.GetFolderQuery("file://./backofficestorage/example.com/MBX/alice/Inbox", "urn:content-classes:message", false, null);
+			string minimal = BackupManager.GetFolderQuery("file://./backofficestorage/example.com/MBX/alice/Inbox", "urn:content-classes:message", true, null);
+			string appointment = BackupManager.GetFolderQuery("file://./backofficestorage/example.com/MBX/alice/Calendar", "urn:content-classes:appointment", false, null);
+
+			Assert.Contains("{00062003-0000-0000-C000-000000000046}/0x00008101", task);
+			Assert.Contains("\"urn:schemas:httpmail:datereceived\" >= CAST(\"2024-01-01T00:00:00Z\" as 'dateTime')", task);
+			Assert.StartsWith(" SELECT \"DAV:href\", \"http://schemas.microsoft.com/exchange/outlookmessageclass\" FROM ", message);
+			Assert.DoesNotContain("CAST", message);
+			Assert.Contains("\"urn:schemas:httpmail:subject\"", minimal);
+			Assert.EndsWith("AND \"urn:schemas:calendar:instancetype\" < 2", appointment);
+		}
+
+		[Fact]
 		public void IncrementalFromTheCatalogTakesOnlyNewerItems()
 		{
 			Session session = TestEnvironment.OpenFresh();

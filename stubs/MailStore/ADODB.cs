@@ -305,9 +305,7 @@ namespace ADODB
 			}
 			if (!l.Exists)
 				throw Store.Error("The object " + l.Url + " was not found", Store.NotFound);
-			fields = Store.ReadFields(l);
-			fields.Extendable = true;
-			fields.OnUpdate = delegate { Store.WriteFields(l, fields); };
+			fields = Store.OpenFields(l);
 			location = l;
 		}
 

@@ -119,10 +119,8 @@ namespace CDO
 		public void Open(string SourceURL, object ActiveConnection, ADODB.ConnectModeEnum Mode, ADODB.RecordCreateOptionsEnum CreateOptions, ADODB.RecordOpenOptionsEnum Options, string UserName, string Password)
 		{
 			Location l = Store.LocateExisting(SourceURL);
-			fields = Store.ReadFields(l);
-			fields.Extendable = true;
+			fields = Store.OpenFields(l);
 			fields.SchemaOnly = true;
-			fields.OnUpdate = delegate { Store.WriteFields(l, fields); };
 			location = l;
 			connection = ActiveConnection;
 			stream = null;
@@ -185,9 +183,7 @@ namespace CDO
 			Location l = Store.Locate(SourceURL);
 			if (!l.IsFolder)
 				throw Store.Error("The folder " + l.Url + " was not found", Store.NotFound);
-			fields = Store.ReadFields(l);
-			fields.Extendable = true;
-			fields.OnUpdate = delegate { Store.WriteFields(l, fields); };
+			fields = Store.OpenFields(l);
 			location = l;
 			connection = ActiveConnection;
 		}

@@ -253,6 +253,15 @@ namespace MailStore
 			return f;
 		}
 
+		// The properties of an opened folder or item: names may be added, and Update writes them back.
+		public static FieldList OpenFields(Location l)
+		{
+			FieldList f = ReadFields(l);
+			f.Extendable = true;
+			f.OnUpdate = delegate { WriteFields(l, f); };
+			return f;
+		}
+
 		public static void WriteFields(Location l, FieldList f)
 		{
 			StringBuilder sb = new StringBuilder();

@@ -1,12 +1,7 @@
 #!/usr/bin/env bash
 # Stand-in for the domain controller: starts slapd on 127.0.0.1:389 with a fresh database holding
-# sample.ldif for one domain, after stopping the one this script started before (with the same
-# SLAPD_RUN).
-#   start.sh [domain] [ldif]   domain defaults to example.com, ldif to sample.ldif beside this script
-#   start.sh stop              stops it
-# SLAPD_RUN (default /tmp/exchange-slapd) is where the configuration, database and pid file go;
-# SLAPD_PORT (default 389) moves it, for a second instance beside the first (point ADSI_LDAP_SERVER
-# at 127.0.0.1:<port>).
+# sample.ldif for the domain example.com, after stopping the one this script started before.
+# SLAPD_RUN (default /tmp/exchange-slapd) is where the configuration, database and pid file go.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 run=${SLAPD_RUN:-/tmp/exchange-slapd}
@@ -23,17 +18,15 @@ if [ -f "$run/slapd.pid" ]; then
 	fi
 	rm -f "$run/slapd.pid"
 fi
-[ "${1:-}" = stop ] && exit 0
 
-domain=${1:-example.com}
-ldif=${2:-$here/sample.ldif}
+domain=example.com
 base="DC=${domain//./,DC=}"
 rm -rf "$run/db" && mkdir -p "$run/db"
 fill() { sed -e "s|@HERE@|$here|g" -e "s|@RUN@|$run|g" -e "s|@BASE@|$base|g" \
 	-e "s|@DOMAIN@|$domain|g" -e "s|@DC@|${domain%%.*}|g" "$1"; }
 fill "$here/slapd.conf" > "$run/slapd.conf"
-fill "$ldif" | slapadd -q -f "$run/slapd.conf"
-url="ldap://127.0.0.1:${SLAPD_PORT:-389}/"
+fill "$here/sample.ldif" | slapadd -q -f "$run/slapd.conf"
+url="ldap://127.0.0.1:389/"
 # slapd fails here, before it detaches, when it cannot listen (another slapd holding the port).
 slapd -f "$run/slapd.conf" -h "$url" || { echo "slapd did not start on $url (is the port taken?)" >&2; exit 1; }
 for _ in $(seq 100); do
