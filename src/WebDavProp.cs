@@ -188,6 +188,9 @@ namespace ExchangeBackup
 				
 					throw new Exception("Failed. update property. Uri " + uriPath + ". Property name " + propName + ". Property Value:" + propValue + ". Response Body: " + responseDoc.InnerXml);
 				}
+				// An unclosed response keeps its connection, and a few of them block every later
+				// request to the server until they time out.
+				response.Close();
 			}
 			catch (WebException e)
 			{

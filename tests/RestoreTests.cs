@@ -104,8 +104,12 @@ namespace ExchangeBackup.Tests
 			File.Delete(Path.Combine(Path.GetDirectoryName(team), ".Team.EML.props"));
 
 			TestEnvironment.Restore(session, bk, false);
+			TestEnvironment.Restore(session, bk, true);
 
 			Assert.True(session.isRestoreSuccess, session.RestoreErrorMessage + session.SessionError);
+			// Each restore of the list wrote its members over WebDAV; the server still answers.
+			TestEnvironment.Backup(session, "MailBoxes", "alice\\Contacts", TestEnvironment.NewFolder(), false);
+			Assert.False(session.hasBackupErrors, session.BackupErrorMessage);
 			ADODB.Record record = new ADODB.Record();
 			record.Open("file://./backofficestorage/example.com/MBX/alice/Contacts/Team.EML", null, ADODB.ConnectModeEnum.adModeRead,
 				ADODB.RecordCreateOptionsEnum.adFailIfNotExists, ADODB.RecordOpenOptionsEnum.adOpenSource, null, null);
