@@ -3,7 +3,7 @@
 # example client with the sample domain's administrator, e.g.:
 #   bash example/run.sh list "MailBoxes" "alice/Inbox"
 #   bash example/run.sh backup "MailBoxes" alice /tmp/bk /tmp/bk
-#   bash example/run.sh restore /tmp/bk/alice
+#   bash example/run.sh restore /tmp/bk
 # EXAMPLE_PASSWORD overrides the password (a wrong one shows the logon error); KEEP_STORE=1 keeps
 # the store and directory as an earlier run left them.
 set -e

@@ -1,6 +1,6 @@
 // Stand-in for System.DirectoryServices.DirectoryEntry (an ADSI object of the LDAP provider): one
-// directory entry on slapd. It binds at first use, one connection per operation, and keeps its
-// properties until CommitChanges writes the changed ones (a new entry is added).
+// directory entry on slapd. It binds at first use, on a connection shared per bind (see Ldap.Connect),
+// and keeps its properties until CommitChanges writes the changed ones (a new entry is added).
 using System;
 using System.Collections;
 using Novell.Directory.Ldap;
