@@ -517,7 +517,7 @@ namespace ExchangeBackup
 		/// <returns>return formatted input</returns>
 		public static string unAppendBS(string strName)
 		{
-			if (strName.LastIndexOf(@"\") == strName.Length - 1)
+			if (strName.EndsWith(@"\"))
 				return strName.Substring(0,strName.Length - 1);
 			else
 				return strName;
