@@ -48,6 +48,7 @@ namespace ExchangeBackup.Tests
 		{
 			Session session = TestEnvironment.OpenFresh();
 			string bk = TestEnvironment.NewFolder();
+			BackupManager.TempPath = bk + "\\";
 			session.OverwriteMode = true;
 
 			Assert.True(session.startBackup("MailBoxes", "alice\\Inbox", "", bk), session.SessionError);
@@ -181,8 +182,9 @@ namespace ExchangeBackup.Tests
 			{
 				db.Open();
 				Execute(db, "CREATE TABLE Catalog (ID INTEGER, SetNameID INTEGER, File TEXT, Size INTEGER, Attributes INTEGER, DateStamp TEXT, TrfResult INTEGER, Path TEXT, Filename TEXT)");
-				Execute(db, "INSERT INTO Catalog VALUES (1, 1, 'Inbox', 10, 0, '2024-01-01', 0, 'x', 'Inbox1@2024&#4501&#4501T00&#5800&#5800Z.rbexag')");
-				Execute(db, "INSERT INTO Catalog VALUES (2, 1, 'Inbox', 10, 0, '2025-01-01', 1, 'x', 'Inbox1@2025&#4501&#4501T00&#5800&#5800Z.rbexag')");
+				string insert = "INSERT INTO Catalog VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8)";
+				Execute(db, insert, 1, 1, "Inbox", 10, 0, "2024-01-01", 0, "x", "Inbox1@2024&#4501&#4501T00&#5800&#5800Z.rbexag");
+				Execute(db, insert, 2, 1, "Inbox", 10, 0, "2025-01-01", 1, "x", "Inbox1@2025&#4501&#4501T00&#5800&#5800Z.rbexag");
 			}
 
 			TestEnvironment.Backup(session, "MailBoxes", "alice", bk + "\\", false, mdb);
@@ -245,10 +247,14 @@ namespace ExchangeBackup.Tests
 				File.SetLastWriteTimeUtc(TestEnvironment.StorePath("MBX", "alice", "Inbox", name), new DateTime(2020, 1, 1));
 		}
 
-		static void Execute(SqliteConnection db, string sql)
+		static void Execute(SqliteConnection db, string sql, params object[] values)
 		{
 			using (SqliteCommand command = new SqliteCommand(sql, db))
+			{
+				for (int i = 0; i < values.Length; i++)
+					command.Parameters.AddWithValue("@p" + i, values[i]);
 				command.ExecuteNonQuery();
+			}
 		}
 	}
 }

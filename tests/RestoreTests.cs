@@ -180,6 +180,7 @@ namespace ExchangeBackup.Tests
 		{
 			Session session = TestEnvironment.OpenFresh();
 			string bk = TestEnvironment.NewFolder();
+			BackupManager.TempPath = bk + "\\";
 			new BackupManager().Backup(bk + "\\", new MailBox("alice@example.com", session, null), BackupMode.Append, "All");
 			Assert.True(File.Exists(Path.Combine(bk, "alice", "Inbox", "Projects", "Project kickoff.EML.item.rbexag")));
 			Directory.Delete(TestEnvironment.StorePath("MBX", "alice", "Sent Items"), true);
