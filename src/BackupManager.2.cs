@@ -58,7 +58,10 @@ namespace ExchangeBackup
 		public BackupManager()
 		{
 			itemFailedHandler = new BackuperItemFailedEventHandler( backuper_BackupItemFailed ) ;
+			// ze is shared by every instance, so its handlers are taken off before they are added.
+			ze.ItemException-=new ItemExceptionEventHandler(ze_ItemException);
 			ze.ItemException+=new ItemExceptionEventHandler(ze_ItemException);
+			ze.ByteProgression-=new ByteProgressionEventHandler(ze_ByteProgression);
 			ze.ByteProgression+=new ByteProgressionEventHandler(ze_ByteProgression);
 		}
 
@@ -166,6 +169,7 @@ namespace ExchangeBackup
 			}
 			catch( Exception e )
 			{
+				OnItemFailed( new BackuperItemFailedEventArgs( backupItem.Path , e ) );
 			}
 		}
 		/// <summary>
@@ -630,9 +634,9 @@ namespace ExchangeBackup
 					while  (!aRecordset.EOF) 
 					{
 						record++;
-						// IncrementScanLimit caps how many catalog rows are checked; with a limit
-						// of 0 the check never matches and all rows are scanned.
-						if (record == watchLimit ) break;
+						// IncrementScanLimit caps how many catalog rows are checked; a limit of 0
+						// scans all rows.
+						if (watchLimit > 0 && record > watchLimit) break;
 							// read records until the EOF marker instead of FindFirst
 						string tempString = GetDateFromFile(aRecordset.Fields[8].Value.ToString());
 						if (tempString !=null)
@@ -649,6 +653,7 @@ namespace ExchangeBackup
 				catch(Exception exFound)
 				{
 					retVal = null;
+					closeDBConn();
 					upSess.backupErrorNotify(strCompareFile,"Failed to read last successful backup datetime stamp, " + exFound.Message);
 				}
 			}
@@ -755,20 +760,27 @@ namespace ExchangeBackup
 			// a display name, only the first returned row is used.
 			strSQL += " WHERE \"DAV:displayname\"='" + item.DisplayName.Replace("'", "''") + "'";
 			   
-			rdSource.Open((object)strSQL,item.DataSource.ActiveConnection,ADODB.CursorTypeEnum.adOpenForwardOnly, ADODB.LockTypeEnum.adLockReadOnly, 0);
-			rdSource.MoveFirst();
-			if (!rdSource.EOF) 
+			try
 			{
-				foreach (Field prop in rdSource.Fields)
+				rdSource.Open((object)strSQL,item.DataSource.ActiveConnection,ADODB.CursorTypeEnum.adOpenForwardOnly, ADODB.LockTypeEnum.adLockReadOnly, 0);
+				if (!rdSource.EOF) 
 				{
-					if (prop.Value != System.DBNull.Value)
-						props.Add(new MetadataProperty(prop.Name, prop.Value)) ;
+					rdSource.MoveFirst();
+					foreach (Field prop in rdSource.Fields)
+					{
+						if (prop.Value != System.DBNull.Value)
+							props.Add(new MetadataProperty(prop.Name, prop.Value)) ;
+					}
 				}
 			}
-			rdSource.Close();
-			// The recordset is released explicitly so the COM connection is not held until
-			// finalization.
-			if (Marshal.IsComObject((rdSource))) Marshal.ReleaseComObject((rdSource));
+			finally
+			{
+				if (Convert.ToInt32(ObjectStateEnum.adStateOpen) == rdSource.State)
+					rdSource.Close();
+				// The recordset is released explicitly so the COM connection is not held until
+				// finalization.
+				if (Marshal.IsComObject((rdSource))) Marshal.ReleaseComObject((rdSource));
+			}
 			return props;
 		}
 
@@ -817,7 +829,7 @@ namespace ExchangeBackup
 			// "s" = ISO date format
 			string strDate = dt.ToString("s");
 
-			// Convert to UTC
+			// dt is already UTC; the Z marks it so
 			strDate += "Z";
 
 			return strDate;
@@ -934,11 +946,13 @@ namespace ExchangeBackup
 			DiskFile destinationFile = null;
 			ZipArchive destinationArchive=null;
 			DateTime dtExtract;
+			ArrayList copiedFiles = new ArrayList();
 			try
 			{
 				if (addDate)
 				{
-					if (_bkTime == null) _bkTime = DateTime.Now.ToString();
+					// The backupers set the time in UTC, and MakeISODate marks it as such.
+					if (_bkTime == null) _bkTime = DateTime.UtcNow.ToString();
 					// Dashes and colons are replaced with &#45 and &#58 so the timestamp is legal
 					// in a file name; GetDateFromFile reverses this.
 					strFile = strFile + "@" + MakeISODate(Convert.ToDateTime(_bkTime)).Replace("-","&#45");
@@ -953,6 +967,10 @@ namespace ExchangeBackup
 				destinationArchive = new ZipArchive(destinationFile);
 			}catch(Exception expBasic)
 			{
+				// Without an archive nothing is updated; the source files stay for the next run.
+				upSess.backupErrorNotify(strPath + strItem,"Error in creating ZipFile: " + expBasic.Message);
+				_bkTime=null;
+				return;
 			}
 			
 			
@@ -979,9 +997,7 @@ namespace ExchangeBackup
 								aDiskFile = new DiskFile(strTemp);
 								aDiskFile.CopyTo(ze,null,destinationArchive,true);
 								countFile++;
-								// Source files are deleted once copied, which lets the rerun pick
-								// up only the remaining ones.
-								aDiskFile.Delete(); // micro_clean delete files within the recordset
+								copiedFiles.Add(aDiskFile);
 							}
 						}
 						else
@@ -996,6 +1012,10 @@ namespace ExchangeBackup
 					}
 				}
 				destinationArchive.EndUpdate(ze,null);
+				// Source files are deleted once the archive holds them, which lets the rerun pick
+				// up only the remaining ones.
+				foreach (DiskFile copied in copiedFiles)
+					copied.Delete(); // micro_clean delete files within the recordset
 				if (reRun)
 				{					
 					CommitZipFile(strPath, strItem,addDate, Count+1);
@@ -1004,8 +1024,8 @@ namespace ExchangeBackup
 			}catch(Exception expUpdate)
 			{
 				upSess.backupErrorNotify(destinationArchive.Name,"Error in updating ZipFile: " + expUpdate.Message);
-				// If the archive update fails, the partly written archive is deleted, while source
-				// files already moved in and deleted are lost.
+				// If the archive update fails, the partly written archive is deleted; the source
+				// files are kept until an archive holds them.
 				File.Delete(aFile);
 			}
 			// _bkTime is cleared after each commit, so the next call stamps the archive with the

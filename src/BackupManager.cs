@@ -58,11 +58,13 @@ namespace ExchangeBackup
 			double curConCount=0;
 			string concls="";
 			DirectoryInfo storeDirInfo=null;
+			string [] strArray=new string[0];
 
 			try
 			{
 				//对每个folder进行初始准备
-				storeDirInfo = new DirectoryInfo(storePath);
+				// With the separator appended, FullName names files inside the folder.
+				storeDirInfo = new DirectoryInfo(BackupManager.AppendBS(new DirectoryInfo(storePath).FullName));
 				if (!storeDirInfo.Exists)
 				{
 					storeDirInfo.Create();
@@ -74,11 +76,9 @@ namespace ExchangeBackup
 					storeDirInfo.Delete(true);
 					storeDirInfo.Create();
 				}
-				if(!File.Exists(storeDirInfo.FullName+Configuration.MetaDataFileName)
+				if(!File.Exists(storeDirInfo.FullName+Configuration.MetaDataFileName+".rbexag")
 					|| BackupMode.Overwrite == mode)
 				{
-					// The metadata file name gets the ".rbexag" suffix, but the existence check
-					// above tests the name without it.
 					using(Stream meta=File.Create(storeDirInfo.FullName+Configuration.MetaDataFileName+".rbexag"))
 					{
 						Metadata.MetadataSerializer.Serialize(meta,backupItem.Metadata);
@@ -90,7 +90,7 @@ namespace ExchangeBackup
 				con.Open(backupItem.Path,backupItem.Session.User,backupItem.Session.Password,0);
 					
 				//得到folder下所有的contentclass
-				string [] strArray=GetFolderContentClasses(con,backupItem.Path);
+				strArray=GetFolderContentClasses(con,backupItem.Path);
 				//计算总数：有contentclass的数目决定
 				maxCount=strArray.Length;
 				backupItem.Session.SubObjectCount=maxCount;
@@ -126,7 +126,7 @@ namespace ExchangeBackup
 						CDO.IItem cdoItem=null;
 						try
 						{
-							if(mode==BackupMode.Overwrite || !File.Exists(itemPath))
+							if(mode==BackupMode.Overwrite || !File.Exists(itemPath+".rbexag"))
 							{
 								cdoItem=new CDO.ItemClass();
 								cdoItem.DataSource.Open(urlString,con,ConnectModeEnum.adModeRead,RecordCreateOptionsEnum.adFailIfNotExists,RecordOpenOptionsEnum.adOpenSource,null,null);
@@ -139,9 +139,8 @@ namespace ExchangeBackup
 									itemPath=storeDirInfo.FullName+"longitem"+backupItem.Session.LongItemCount+".EML.item";
 									backupItem.Session.LongItemCount++;
 								}
-								// The backup is written to itemPath plus ".rbexag", so the
-								// File.Exists check above only sees a plain ".item" file, and any
-								// cleanup on failure looks for that plain name too.
+								// The backup is written to itemPath plus ".rbexag", the name that
+								// the File.Exists check above and the cleanup on failure look for.
 								using(Stream s=File.Create(itemPath+".rbexag")) //stream必须在using中
 								{
 									BackupManager.BackupItem(cdoItem,tmpStr,id,rs.Fields,s,backupItem.Session);
@@ -152,8 +151,8 @@ namespace ExchangeBackup
 						catch(Exception e1)
 						{
 							//备份存在问题的item时删除创建好的xml文件
-							if(File.Exists(itemPath))
-								File.Delete(itemPath);
+							if(File.Exists(itemPath+".rbexag"))
+								File.Delete(itemPath+".rbexag");
 
 							BackuperItemFailedEventArgs ea1=new BackuperItemFailedEventArgs(urlString,e1);
 							OnItemFailed(ea1);
@@ -181,10 +180,11 @@ namespace ExchangeBackup
 				backupItem.Session.hasBackupWarning=true;
 				string warningMsg="System.Memory.OutofMemoryException in backing up "+backupItem.Path+"retrying backup with minimized objects.";
 				backupItem.Session.BackupWarningMessage=warningMsg;
-				// After running out of memory, the backup is retried for the content class that
-				// was current when it failed, using the reduced query, on the same connection. Any
-				// later content classes are not visited again here.
-				SecBackup(backupItem,mode,con,concls,curConCount,maxCount,storeDirInfo);
+				// After running out of memory, the backup is retried with the reduced query, on the
+				// same connection, for the content class that was current when it failed and for
+				// every later one.
+				for(int i=Math.Max(0,Array.IndexOf(strArray,concls));i<strArray.Length;i++)
+					SecBackup(backupItem,mode,con,strArray[i],curConCount,maxCount,storeDirInfo);
 				itCount=0;
 				curConCount ++ ;
 			}
@@ -255,7 +255,7 @@ namespace ExchangeBackup
 					CDO.IItem cdoItem=null;
 					try
 					{
-						if(mode==BackupMode.Overwrite || !File.Exists(itemPath))
+						if(mode==BackupMode.Overwrite || !File.Exists(itemPath+".rbexag"))
 						{
 							cdoItem=new CDO.ItemClass();
 							cdoItem.DataSource.Open(urlString,connection,ConnectModeEnum.adModeRead,RecordCreateOptionsEnum.adFailIfNotExists,RecordOpenOptionsEnum.adOpenSource,null,null);
@@ -273,8 +273,8 @@ namespace ExchangeBackup
 					}
 					catch(Exception e1)
 					{
-						if(File.Exists(itemPath))					//备份异常项目时删除xml文件避免xml文件不完整
-							File.Delete(itemPath);
+						if(File.Exists(itemPath+".rbexag"))					//备份异常项目时删除xml文件避免xml文件不完整
+							File.Delete(itemPath+".rbexag");
 							
 						BackuperItemFailedEventArgs ea1=new BackuperItemFailedEventArgs(urlString,e1);
 						OnItemFailed(ea1);
@@ -597,14 +597,21 @@ namespace ExchangeBackup
 				
 				CDO.IItem cdoitem=new CDO.ItemClass();
 				CDO.IDataSource ds=(CDO.IDataSource)cdoitem;
-				ds.Open(npath,_session.PublicFolderConnection,ConnectModeEnum.adModeRead,RecordCreateOptionsEnum.adFailIfNotExists,RecordOpenOptionsEnum.adOpenSource,null,null);
-				if(cdoitem.IsCollection)
+				try
 				{
-					return new PublicFolder(npath,_session,_parent);
+					ds.Open(npath,_session.PublicFolderConnection,ConnectModeEnum.adModeRead,RecordCreateOptionsEnum.adFailIfNotExists,RecordOpenOptionsEnum.adOpenSource,null,null);
+					if(cdoitem.IsCollection)
+					{
+						return new PublicFolder(npath,_session,_parent);
+					}
+					else
+					{
+						throw new InvalidCastException(npath + " is not a folder");
+					}
 				}
-				else
+				finally
 				{
-					throw new InvalidCastException(npath + " is not a folder");
+					if (Marshal.IsComObject(cdoitem)) Marshal.ReleaseComObject(cdoitem);
 				}
 			}
 		}
@@ -658,9 +665,10 @@ namespace ExchangeBackup
 			}
 			catch(Exception e)
 			{
-				// Any error produces an empty list instead of a partial one, so enumeration never
-				// fails.
+				// Any error empties the list and is passed on, so a failed listing is not taken
+				// for a folder without subfolders.
 				_items.Clear();
+				throw;
 			}
 			finally
 			{

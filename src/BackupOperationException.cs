@@ -13,6 +13,7 @@ namespace ExchangeBackup
 	/// <item>The rest of the BackupOperationMessage should contain context information</item>
 	/// <item>Use String.Format to substitute vars in the message</item>
 	/// </list>
+	[Serializable]
 	public class BackupOperationException : BaseApplicationException
 	{
 		/// <summary>
@@ -43,6 +44,13 @@ namespace ExchangeBackup
 		/// </summary>
 		protected BackupOperationException(SerializationInfo info, StreamingContext context) : base(info, context) 
 		{
+			_itemPath = info.GetString("ItemPath");
+		}
+
+		public override void GetObjectData(SerializationInfo info, StreamingContext context)
+		{
+			info.AddValue("ItemPath", _itemPath);
+			base.GetObjectData(info, context);
 		}
 
 		public string ItemPath

@@ -51,8 +51,9 @@ namespace ExchangeBackup
             try
             {
                 // The constructor rejects malformed paths, which are rethrown as ArgumentException
-                // with the original as inner exception.
-                di = new DirectoryInfo(storePath);    
+                // with the original as inner exception. With the separator appended, FullName
+                // names files inside the folder.
+                di = new DirectoryInfo(BackupManager.AppendBS(new DirectoryInfo(storePath).FullName));    
             }
             catch (Exception ex)
             {
@@ -79,7 +80,7 @@ namespace ExchangeBackup
                 }
 
 				//Save metadata
-				if(!File.Exists(di.FullName + Configuration.MetaDataFileName ) || BackupMode.Overwrite==mode)
+				if(!File.Exists(di.FullName + Configuration.MetaDataFileName + ".rbexag" ) || BackupMode.Overwrite==mode)
 				{
 					// The metadata file name is the folder's full name plus
 					// Configuration.MetaDataFileName plus ".rbexag".

@@ -48,10 +48,12 @@ namespace ExchangeBackup
 			string curCC = "";
 			
 			DirectoryInfo di = null;
+			string[] contentClasses = new string[0];
 
 			try
 			{	
-				di = new DirectoryInfo( storePath );
+				// With the separator appended, FullName names files inside the folder.
+				di = new DirectoryInfo( BackupManager.AppendBS(new DirectoryInfo(storePath).FullName) );
 
 				// 3: construct the directory structure as IDirectoy structure
 				if (di.Exists != true ) 
@@ -70,7 +72,7 @@ namespace ExchangeBackup
 				}		 
 
 				// 4: save the metadata properties
-				if ( File.Exists(di.FullName + Configuration.MetaDataFileName) == false 
+				if ( File.Exists(di.FullName + Configuration.MetaDataFileName+".rbexag") == false 
 				     || mode == BackupMode.Overwrite)
 				{
 					using(Stream s = File.Create(di.FullName + Configuration.MetaDataFileName+".rbexag")) 
@@ -87,7 +89,7 @@ namespace ExchangeBackup
 				conn.Open(strBackupPath, backupItem.Session.User, backupItem.Session.Password, 0);		
 
 				// first determine the content classes available in the given folder
-				string[] contentClasses = this.GetFolderContentClasses(conn, backupItem.Path);
+				contentClasses = this.GetFolderContentClasses(conn, backupItem.Path);
 			
 				// 2: now backup the folder content
 
@@ -143,7 +145,7 @@ namespace ExchangeBackup
 								// An existing item file is skipped unless the mode is Overwrite,
 								// so re-runs in other modes only add items that are not yet on
 								// disk.
-								if (!(mode != BackupMode.Overwrite && File.Exists(szPath)))
+								if (!(mode != BackupMode.Overwrite && File.Exists(szPath + ".rbexag")))
 								{
 									_item = new CDO.ItemClass();
 									_item.DataSource.Open(szFolderAndFile, conn, ConnectModeEnum.adModeRead, 
@@ -159,9 +161,8 @@ namespace ExchangeBackup
 										szPath = di.FullName + "longitem" + backupItem.Session.LongItemCount + ".EML.item";
 										backupItem.Session.LongItemCount = backupItem.Session.LongItemCount + 1;
 									}
-									// The data is written to the path plus ".rbexag", while the
-									// existence check above and the cleanup below look at the path
-									// without that suffix.
+									// The data is written to the path plus ".rbexag", the name that
+									// the existence check above and the cleanup below look at.
 									using (Stream s = System.IO.File.Create(szPath + ".rbexag"))
 									{
 										BackupManager.BackupItem(_item, curCC, ctClass, rs.Fields, s, backupItem.Session);
@@ -175,8 +176,8 @@ namespace ExchangeBackup
 								// A failed item is reported through the event and the loop goes on
 								// with the next row, so one bad item does not end the folder
 								// backup.
-								if (System.IO.File.Exists(szPath))
-									System.IO.File.Delete(szPath);
+								if (System.IO.File.Exists(szPath + ".rbexag"))
+									System.IO.File.Delete(szPath + ".rbexag");
 
 								BackuperItemFailedEventArgs e = new BackuperItemFailedEventArgs("File Exception123 " + szFolderAndFile , ex1);
 								OnItemFailed( e );
@@ -205,7 +206,9 @@ namespace ExchangeBackup
 				string msg = "System.Memory.OutofMemoryException in backing up " + backupItem.Path;
 				msg = msg + "retrying backup with minimized objects.";
 				backupItem.Session.BackupWarningMessage = msg;
-				SecBackup(backupItem, mode, conn, curCC, curCTCount, conCount, di);
+				// The reduced query is run for the content class that failed and for every later one.
+				for (int i = Math.Max(0, Array.IndexOf(contentClasses, curCC)); i < contentClasses.Length; i++)
+					SecBackup(backupItem, mode, conn, contentClasses[i], curCTCount, conCount, di);
 				curConCount = 0; curCTCount++;
 			}
 			catch (System.Exception ex)
@@ -295,7 +298,7 @@ namespace ExchangeBackup
 
 						try
 						{
-							if (!(mode != BackupMode.Overwrite && File.Exists(szPath)))
+							if (!(mode != BackupMode.Overwrite && File.Exists(szPath + ".rbexag")))
 							{
 								_item = new CDO.ItemClass();
 								_item.DataSource.Open(szFolderAndFile, connection, 
@@ -321,8 +324,8 @@ namespace ExchangeBackup
 						}
 						catch (System.Exception exx)
 						{										
-							if (System.IO.File.Exists(szPath))
-								System.IO.File.Delete(szPath);
+							if (System.IO.File.Exists(szPath + ".rbexag"))
+								System.IO.File.Delete(szPath + ".rbexag");
 
 							BackuperItemFailedEventArgs e = new BackuperItemFailedEventArgs( szFolderAndFile, exx );
 							OnItemFailed( e );

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -77,6 +78,82 @@ namespace ExchangeBackup.Tests
 			TestEnvironment.Backup(session, "MailBoxes", "alice", bk, true);
 			Assert.Single(TestEnvironment.Archives(Path.Combine(bk, "Inbox")));
 			Assert.True(session.isBackupSuccess, session.SessionError);
+		}
+
+		[Fact]
+		public void StampsArchivesInUniversalTime()
+		{
+			string zone = Environment.GetEnvironmentVariable("TZ");
+			Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+			TimeZoneInfo.ClearCachedData();
+			try
+			{
+				Session session = TestEnvironment.OpenFresh();
+				string bk = TestEnvironment.NewFolder();
+
+				TestEnvironment.Backup(session, "MailBoxes", "alice", bk, false);
+
+				// The mailbox's own archive holds no items, so no backuper set its time.
+				DateTime stamp = DateTime.Parse(BackupManager.GetDateFromFile(TestEnvironment.Archives(bk)[0]),
+					CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal);
+				Assert.InRange(stamp, DateTime.UtcNow.AddMinutes(-5), DateTime.UtcNow);
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("TZ", zone);
+				TimeZoneInfo.ClearCachedData();
+			}
+		}
+
+		[Fact]
+		public void AppendKeepsWhatAnEarlierRunLeft()
+		{
+			Session session = TestEnvironment.OpenFresh();
+			string bk = TestEnvironment.NewFolder();
+			BackupManager.TempPath = bk + "\\";
+			BackupManager.ForceFull = true;
+			IDirectory marketing = new PublicFolder("file://./backofficestorage/example.com/public folders/Marketing/", session, null);
+			new BackupManager().Backup(bk + "\\", new MailBox("alice@example.com", session, null), BackupMode.Append, "All");
+			new BackupManager().Backup(bk + "\\", marketing, BackupMode.Append, "All");
+			string[] kept = { Path.Combine(bk, "alice", "directory.metadata.rbexag"), Path.Combine(bk, "alice", "Inbox", "Welcome.EML.item.rbexag"),
+				Path.Combine(bk, "Marketing", "Spring campaign.EML.item.rbexag") };
+			foreach (string file in kept)
+				File.WriteAllText(file, "kept");
+
+			new BackupManager().Backup(bk + "\\", new MailBox("alice@example.com", session, null), BackupMode.Append, "All");
+			new BackupManager().Backup(bk + "\\", marketing, BackupMode.Append, "All");
+
+			foreach (string file in kept)
+				Assert.Equal("kept", File.ReadAllText(file));
+		}
+
+		[Fact]
+		public void WritesMetadataIntoAFolderGivenWithoutSeparator()
+		{
+			Session session = TestEnvironment.OpenFresh();
+			string bk = Path.Combine(TestEnvironment.NewFolder(), "alice");
+			MailBox alice = new MailBox("alice@example.com", session, null);
+			alice.Open();
+
+			new MailBoxBackuper().Backup(alice, bk, BackupMode.Append);
+
+			Assert.True(File.Exists(Path.Combine(bk, "directory.metadata.rbexag")));
+		}
+
+		[Fact]
+		public void OlderBackupReportsAFolderThatFails()
+		{
+			Session session = TestEnvironment.OpenFresh();
+			string bk = TestEnvironment.NewFolder();
+			BackupManager.TempPath = bk + "\\";
+			Directory.Delete(TestEnvironment.StorePath("MBX", "alice"), true);
+			BackupManager manager = new BackupManager();
+			List<string> failed = new List<string>();
+			manager.BackupItemFailed += (sender, e) => failed.Add(e.ItemPath);
+
+			manager.Backup(bk + "\\", new MailBox("alice@example.com", session, null), BackupMode.Append, "All");
+
+			Assert.NotEmpty(failed);
 		}
 
 		[Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Threading;
 using Xunit;
 
@@ -53,6 +54,8 @@ namespace ExchangeBackup.Tests
 			Assert.Equal(new[] { "No Objects Found" }, session.GetNodes("Address Lists", "All Users"));
 			Assert.Equal(new[] { "Error in Opening Object" }, session.GetNodes("MailBoxes", "nobody/Inbox"));
 			Assert.NotEqual("", session.SessionError);
+			File.WriteAllText(TestEnvironment.StorePath("public folders", ".Support.props"), "DAV:ishidden\tbool\tperhaps\n");
+			Assert.Equal(new[] { "Error in Opening Object" }, session.GetNodes("Public Folders", ""));
 		}
 
 		static string[] Sorted(string[] nodes)
