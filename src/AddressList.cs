@@ -46,7 +46,7 @@ namespace ExchangeBackup
             try
             {
                 // The directory entry is held only while metadata is read and is closed right
-                // after; the finalizer closes it only if Open failed midway.
+                // after, or when that fails.
                 _addressList=new DirectoryEntry(_path,_session.User,_session.Password,AuthenticationTypes.Secure);
                 FillMetadata();
 
@@ -57,6 +57,7 @@ namespace ExchangeBackup
             }
             catch(Exception e)
             {
+                if(null!=_addressList) _addressList.Close();
                 throw new DirectoryOpenException("Failed to open AddressList",_path,e);
             }
             

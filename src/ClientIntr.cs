@@ -159,6 +159,7 @@ namespace ExchangeBackup
 					tl = getIDirectories(rootDir, tokens[0], ref iD);
 
 					IDirectory id1 = iD;
+					if (id1 == null) throw new DirectoryOpenException("Error in finding Object: " + tokens[0], tokens[0]);
 					
 					// now for all other nodes in heirarchy
 					for (int i = 0; i < tokens.Length; i++) 
@@ -421,6 +422,8 @@ namespace ExchangeBackup
 				tempFinal = temp;
 				
 				retDir = temp.tag as IDirectory;
+				// no object of this type matched the first level
+				if (retDir == null) {_sess.SessionError = "Error in finding Object: " + strNodeName; ret2 = false; break;}
 				
 				// temp is last matching from last click + old
 				retDir.Open();

@@ -41,19 +41,27 @@ namespace ExchangeBackup
         {
             get { 
                 // path is appended to the base path unchanged, so the base is expected to end with
-                // a slash.
+                // a slash; the result gets one, as the folder URLs that FillFolders lists.
                 string uri=_path+path;
+                if(!uri.EndsWith("/"))
+                    uri+="/";
                 IItem item=new ItemClass();
                 IDataSource ds=(IDataSource)item;
 
-                ds.Open(uri,null,ConnectModeEnum.adModeRead,RecordCreateOptionsEnum.adOpenIfExists,RecordOpenOptionsEnum.adOpenSource,_session.User,_session.Password);
-                if(item.IsCollection)
+                try
                 {
-                    // A folder found this way is returned as a PublicFolder, whose constructor
-                    // rejects paths the session does not classify as public folders.
-                    return new PublicFolder(uri,_session,_parent);
+                    ds.Open(uri,null,ConnectModeEnum.adModeRead,RecordCreateOptionsEnum.adOpenIfExists,RecordOpenOptionsEnum.adOpenSource,_session.User,_session.Password);
+                    if(item.IsCollection)
+                    {
+                        // A folder found this way is a mailbox folder, as those FillFolders lists.
+                        return new MailBoxFolder(uri,_session,_parent);
+                    }
+                    throw new InvalidCastException(uri + " is not a folder");
                 }
-                throw new InvalidCastException(uri + " is not a folder");
+                finally
+                {
+                    if (Marshal.IsComObject(item)) Marshal.ReleaseComObject(item);
+                }
             }
             
         }

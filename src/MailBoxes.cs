@@ -76,6 +76,8 @@ namespace ExchangeBackup
 					// Account is not a valid CdoObje MailBox
 				}
 			}
+			results.Dispose();
+			ADsearcher.Dispose();
 		}
 
 		/// <summary>

@@ -180,6 +180,7 @@ namespace ExchangeBackup
                         // turns into false, so public folders are connected by default.
                         if (rk2 != null)
                             skipPublic = Convert.ToBoolean(rk2.GetValue("SkipPublicFolders"));
+                        if (rk2 != null) rk2.Close();
                         
                         if(!skipPublic){
                                 try
@@ -207,6 +208,8 @@ namespace ExchangeBackup
                                     new DirectorySearcher(root, "(&(objectClass=user)(homeMDB=*))");
                                 SearchResult r = searcher.FindOne();
                                 _homemdb = r.Properties["homemdb"][0].ToString();
+                                searcher.Dispose();
+                                root.Close();
                         }
                         catch(Exception e)
                         {
@@ -868,11 +871,10 @@ namespace ExchangeBackup
 
                         // ZipLimit
 
-                        object data = rk2.GetValue("ZipLimit");
+                        object data = rk2.GetValue("ZipLimit", tlimit);
                         object dataInc = rk2.GetValue("IncrementLimit", inSvData);
-                        // A missing ZipLimit value under an existing key comes back as null, which
-                        // Convert.ToInt32 turns into 0, not 1000. The 1000 default applies only
-                        // when this block throws.
+                        // A missing ZipLimit value under an existing key gives the 1000 default,
+                        // as a failure of this block does.
                         tlimit = Convert.ToInt32(data);
                         limitScan = Convert.ToInt32(dataInc);
 
@@ -880,6 +882,7 @@ namespace ExchangeBackup
                         // full backup. A missing value converts to an empty string and means
                         // false.
                         strForceFull = Convert.ToString(rk2.GetValue("ForceFull"));
+                        rk2.Close();
 
                     }
                     catch (Exception e)

@@ -61,6 +61,9 @@ namespace ExchangeBackup.Tests
 			Assert.Equal("MailBox", folder.Parent.ContentType);
 			Assert.Single(TestEnvironment.Archives(Path.Combine(bk, "Projects")));
 			Assert.False(Directory.Exists(Path.Combine(bk, "Sent Items")));
+
+			Assert.False(session.startBackup("MailBoxes", "nobody\\Inbox", "", bk));
+			Assert.Contains("nobody\\Inbox", session.SessionError);
 		}
 
 		[Fact]

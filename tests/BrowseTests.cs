@@ -53,9 +53,23 @@ namespace ExchangeBackup.Tests
 			Assert.Equal(new[] { "No Objects Found" }, session.GetNodes("MailBoxes", "alice/Sent Items"));
 			Assert.Equal(new[] { "No Objects Found" }, session.GetNodes("Address Lists", "All Users"));
 			Assert.Equal(new[] { "Error in Opening Object" }, session.GetNodes("MailBoxes", "nobody/Inbox"));
-			Assert.NotEqual("", session.SessionError);
+			Assert.Contains("nobody", session.SessionError);
 			File.WriteAllText(TestEnvironment.StorePath("public folders", ".Support.props"), "DAV:ishidden\tbool\tperhaps\n");
 			Assert.Equal(new[] { "Error in Opening Object" }, session.GetNodes("Public Folders", ""));
+		}
+
+		[Fact]
+		public void LooksUpAMailboxFolderByName()
+		{
+			Session session = TestEnvironment.OpenFresh();
+			MailBox alice = new MailBox("alice@example.com", session, null);
+			alice.Open();
+
+			IDirectory inbox = alice.GetDirectories()["Inbox"];
+
+			Assert.Equal("Inbox", inbox.Name);
+			inbox.Open();
+			Assert.Equal("MailBoxFolder", inbox.Metadata.ContentType);
 		}
 
 		static string[] Sorted(string[] nodes)

@@ -63,6 +63,11 @@ namespace System.DirectoryServices
 				results.Add(new SearchResult(e, searchRoot));
 			return results;
 		}
+
+		// Nothing is held: results are read in full and connections are shared (see Ldap.Connect).
+		public void Dispose()
+		{
+		}
 	}
 
 	public class SearchResultCollection : ReadOnlyCollectionBase
@@ -82,6 +87,11 @@ namespace System.DirectoryServices
 		internal void Add(SearchResult result)
 		{
 			InnerList.Add(result);
+		}
+
+		// Nothing is held: the results are in memory.
+		public void Dispose()
+		{
 		}
 	}
 
