@@ -60,6 +60,7 @@ namespace ExchangeBackup
 				
 				_child.CommitChanges();
 				_child.Close();
+				_parent.Close();
 			}
 			catch (Exception e)
 			{

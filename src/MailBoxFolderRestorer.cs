@@ -98,12 +98,15 @@ namespace ExchangeBackup
 								_recordSet.MoveNext();
 							}
 						}
+						_record.Close();
+						if (System.Runtime.InteropServices.Marshal.IsComObject(_record)) System.Runtime.InteropServices.Marshal.ReleaseComObject(_record);
 					}
 					catch (Exception ex)
 					{
-						// A failed delete is only traced, and the restore goes on with whatever
-						// items are left.
+						// A failed delete is traced and reported, and the restore goes on with
+						// whatever items are left.
 						System.Diagnostics.Debug.WriteLine(ex.Message);
+						OnItemFailed(new RestorerItemFailedEventArgs(_folderPath, ex));
 					}
 					finally
 					{
@@ -184,6 +187,7 @@ namespace ExchangeBackup
 						}
 					}
 				}
+				if (System.Runtime.InteropServices.Marshal.IsComObject(_folder)) System.Runtime.InteropServices.Marshal.ReleaseComObject(_folder);
 			}
 			catch (Exception ex)
 			{

@@ -42,8 +42,7 @@ namespace ExchangeBackup{
 
         public void Restore(RestoreMode mode)
         {
-            // The folder URL ends with a slash, so item URIs built later contain a double slash
-            // before the item name.
+            // The folder URL ends with a slash, so item URIs built later append the item name to it.
             string folderUrl=_session.PublicStorePath+"/"+_metadata.Href+"/";
 
             //open public folder connection
@@ -93,12 +92,16 @@ namespace ExchangeBackup{
                                 recordSet.MoveNext();
                             }
                         }
+                        record.Close();
+                        if (Marshal.IsComObject(record)) Marshal.ReleaseComObject(record);
 
                     }
                     catch(Exception e)
                     {
                         exp=e;
                         Debug.WriteLine(exp.Message);
+                        // Items that could not be deleted stay in the folder, so this is reported.
+                        OnItemFailed(new RestorerItemFailedEventArgs(folderUrl,exp));
                     }
                     finally
                     {
@@ -121,7 +124,7 @@ namespace ExchangeBackup{
                     if(0!=string.Compare(Configuration.MetaDataFileName,href2,true))
                     {
                         IDataSource item=null;
-                        string uri=folderUrl+"/"+href2;
+                        string uri=folderUrl+href2;
 
                         //if append mode and the item exists then not store
                         if(mode==RestoreMode.Append)
@@ -219,6 +222,10 @@ namespace ExchangeBackup{
             {
                 _session.SessionError=exp.ToString();
                return false;
+            }
+            finally
+            {
+                if (Marshal.IsComObject(folder)) Marshal.ReleaseComObject(folder);
             }
 
             return true;

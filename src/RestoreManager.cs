@@ -138,6 +138,8 @@ namespace ExchangeBackup
                     if (null != mtdta)
                     {
                         restorer = GetRestorer(mtdta);
+                        // A parent of a type no restorer handles is left as it is.
+                        if (null == restorer) break;
                         restorer.Init(null, mtdta, session);
                     }
                     else break;
@@ -408,8 +410,8 @@ namespace ExchangeBackup
             long remainingBytes = 0;
             Xceed.Zip.ZipArchive zipFile;
             Xceed.FileSystem.DiskFolder destFolder;
-            System.IO.Stream inStream;
-            System.IO.FileStream outStream;
+            System.IO.Stream inStream = null;
+            System.IO.FileStream outStream = null;
             byte[] buffer = new byte[32767];
 
             string[] zipFiles;
@@ -461,9 +463,11 @@ namespace ExchangeBackup
                                                     {
                                                         fileLength = (int)(remainingBytes - idx);
                                                     }
-                                                    inStream.Read(buffer, 0, fileLength);
-                                                    outStream.Write(buffer, 0, fileLength);
-                                                    idx += fileLength;
+                                                    // A read may return fewer bytes than asked for.
+                                                    int bytesRead = inStream.Read(buffer, 0, fileLength);
+                                                    if (bytesRead == 0) throw new EndOfStreamException(zFile.Name);
+                                                    outStream.Write(buffer, 0, bytesRead);
+                                                    idx += bytesRead;
                                                 }
                                                 // Close the streams;
                                                 inStream.Close();
@@ -471,6 +475,10 @@ namespace ExchangeBackup
                                             }
                                             catch (Exception)
                                             {
+                                                // The archive is kept and reported, not deleted.
+                                                if (inStream != null) inStream.Close();
+                                                if (outStream != null) outStream.Close();
+                                                throw;
                                             }
                                     }
                                     catch (Exception ex)
@@ -479,6 +487,8 @@ namespace ExchangeBackup
                                     }
 
                                 }
+                                // Any other failure keeps the archive and is reported below.
+                                else throw;
 
                             }
                             try

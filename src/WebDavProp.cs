@@ -177,7 +177,9 @@ namespace ExchangeBackup
 			
 				response = (HttpWebResponse)req.GetResponse();
 				if (null == response) throw new NullReferenceException();
-				if ((int)response.StatusCode > 500)
+				// Error statuses have thrown already; a multistatus answer gives the result of the
+				// update in its status elements, and one that is not 200 means it failed.
+				if ((int)response.StatusCode == 207)
 				{
 					respStream = response.GetResponseStream();
 					XmlDocument responseDoc = new XmlDocument();
@@ -186,7 +188,9 @@ namespace ExchangeBackup
 					respStream.Close();
 					response.Close();
 				
-					throw new Exception("Failed. update property. Uri " + uriPath + ". Property name " + propName + ". Property Value:" + propValue + ". Response Body: " + responseDoc.InnerXml);
+					foreach (XmlNode status in responseDoc.GetElementsByTagName("status", "DAV:"))
+						if (status.InnerText.IndexOf(" 200 ") < 0)
+							throw new Exception("Failed. update property. Uri " + uriPath + ". Property name " + propName + ". Property Value:" + propValue + ". Response Body: " + responseDoc.InnerXml);
 				}
 				// An unclosed response keeps its connection, and a few of them block every later
 				// request to the server until they time out.

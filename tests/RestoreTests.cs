@@ -1,6 +1,7 @@
 using System;
 using System.DirectoryServices;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -164,11 +165,20 @@ namespace ExchangeBackup.Tests
 			TestEnvironment.Backup(session, "MailBoxes", "alice\\Inbox", bk, false);
 			File.WriteAllText(Path.Combine(bk, "Broken1@2026.rbexag"), "not a zip");
 			File.WriteAllText(Path.Combine(bk, "Broken.EML.item.rbexag"), "not a zip either");
+			// A zip whose entry's data is damaged: it opens, but does not unpack.
+			string damaged = Path.Combine(bk, "Damaged1@2026.rbexag");
+			using (ZipArchive zip = ZipFile.Open(damaged, ZipArchiveMode.Create))
+			using (StreamWriter entry = new StreamWriter(zip.CreateEntry("Damaged.txt").Open()))
+				entry.Write("damaged");
+			byte[] bytes = File.ReadAllBytes(damaged);
+			bytes[30 + BitConverter.ToUInt16(bytes, 26) + BitConverter.ToUInt16(bytes, 28)] = 0xFF;
+			File.WriteAllBytes(damaged, bytes);
 			File.Delete(TestEnvironment.StorePath("MBX", "alice", "Inbox", "Welcome.EML"));
 
 			TestEnvironment.Restore(session, bk, false);
 
 			Assert.Equal("Failed to Unzip File(s)", session.RestoreRecoverableError);
+			Assert.True(File.Exists(damaged));
 			Assert.True(session.hasRestoreErrors);
 			Assert.False(session.isRestoreSuccess);
 			Assert.StartsWith("Broken.EML", session.RestoreErrorMessage);
