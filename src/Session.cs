@@ -179,8 +179,10 @@ namespace ExchangeBackup
                         // A missing value makes GetValue return null, which Convert.ToBoolean
                         // turns into false, so public folders are connected by default.
                         if (rk2 != null)
+                        {
                             skipPublic = Convert.ToBoolean(rk2.GetValue("SkipPublicFolders"));
-                        if (rk2 != null) rk2.Close();
+                            rk2.Close();
+                        }
                         
                         if(!skipPublic){
                                 try
