@@ -55,7 +55,7 @@ namespace ExchangeBackup
 				// With the separator appended, FullName names files inside the folder.
 				di = new DirectoryInfo( BackupManager.AppendBS(new DirectoryInfo(storePath).FullName) );
 
-				// 3: construct the directory structure as IDirectoy structure
+				// construct the directory structure as IDirectoy structure
 				if (di.Exists != true ) 
 				{
 					di.Create();
@@ -71,7 +71,7 @@ namespace ExchangeBackup
 					}
 				}		 
 
-				// 4: save the metadata properties
+				// save the metadata properties
 				if ( File.Exists(di.FullName + Configuration.MetaDataFileName+".rbexag") == false 
 				     || mode == BackupMode.Overwrite)
 				{
@@ -91,7 +91,7 @@ namespace ExchangeBackup
 				// first determine the content classes available in the given folder
 				contentClasses = this.GetFolderContentClasses(conn, backupItem.Path);
 			
-				// 2: now backup the folder content
+				// now backup the folder content
 
 				//for percentage output
 				conCount = contentClasses.Length;

@@ -117,12 +117,12 @@ namespace ExchangeBackup
 			mail.Fields.Add("http://schemas.microsoft.com/cdo/configuration/sendusername",_session.User);
 			mail.Fields.Add("http://schemas.microsoft.com/cdo/configuration/sendpassword",_session.Password);
 
-			//	Pact3:  反复发送测试邮件，直到新邮箱可以访问
+			//	反复发送测试邮件，直到新邮箱可以访问
 			int retryCount=6;
 			bool isMailboxComplete=false;
 			while(isMailboxComplete==false)
 			{
-				//	Pact3:  重新开始访问
+				//	重新开始访问
 				IFolder folder=new CDO.FolderClass();
 
 				try
@@ -145,7 +145,7 @@ namespace ExchangeBackup
 				}
 				finally
 				{
-					//	Pact3:  清理战场
+					//	清理战场
 					if (Marshal.IsComObject(folder)) Marshal.ReleaseComObject(folder);
 				}
 			}

@@ -184,7 +184,7 @@ namespace ExchangeBackup
 				// stops the backup of this folder. Item-level failures are only reported.
 				throw new BackupException("Failed to backup "+backupItem.Path,e0);
 			}
-			finally//	Pact3:  清理战场
+			finally//	清理战场
 			{
 				try
 				{
@@ -267,7 +267,7 @@ namespace ExchangeBackup
 						BackuperItemFailedEventArgs ea1=new BackuperItemFailedEventArgs(urlString,e1);
 						OnItemFailed(ea1);
 					}
-					finally									//	Pact3:  清理战场
+					finally									//	清理战场
 					{
 						if(null!=cdoItem)
 							if (Marshal.IsComObject(cdoItem)) Marshal.ReleaseComObject(cdoItem);
@@ -289,7 +289,7 @@ namespace ExchangeBackup
 						rs.Close();
 					if (Marshal.IsComObject(rs)) Marshal.ReleaseComObject(rs);
 				}
-				catch(Exception e5)	//	3.7:  close部分不记log
+				catch(Exception e5)	//	close部分不记log
 				{
 				}
 			}
@@ -328,7 +328,7 @@ namespace ExchangeBackup
 				}
 			}
 			rs.Close();
-			if (Marshal.IsComObject(rs)) Marshal.ReleaseComObject(rs);//	Cp5开始：  清理战场
+			if (Marshal.IsComObject(rs)) Marshal.ReleaseComObject(rs);//	清理战场
 			return (string[])(items.ToArray(typeof(string)));
 		}
 	}
