@@ -180,10 +180,8 @@ namespace ExchangeBackup
 		/// <param name="mode">the backup mode</param>
 		public void ExBackup( string backupPath , IDirectory backupItem , BackupMode mode)
 		{
-			string backupItemName="";
 			userCancel = false ;
-			backupItemName = backupItem.Name;
-				ExBackupRecursiveProc( backupPath, backupItem, mode ,backupItemName,"");
+			ExBackupRecursiveProc( backupPath, backupItem, mode ,backupItem.Name,"");
 		}
 
 		/// <summary>
@@ -762,7 +760,7 @@ namespace ExchangeBackup
 			   
 			try
 			{
-				rdSource.Open((object)strSQL,item.DataSource.ActiveConnection,ADODB.CursorTypeEnum.adOpenForwardOnly, ADODB.LockTypeEnum.adLockReadOnly, 0);
+				rdSource.Open(strSQL,item.DataSource.ActiveConnection,ADODB.CursorTypeEnum.adOpenForwardOnly, ADODB.LockTypeEnum.adLockReadOnly, 0);
 				if (!rdSource.EOF) 
 				{
 					rdSource.MoveFirst();
@@ -779,7 +777,7 @@ namespace ExchangeBackup
 					rdSource.Close();
 				// The recordset is released explicitly so the COM connection is not held until
 				// finalization.
-				if (Marshal.IsComObject((rdSource))) Marshal.ReleaseComObject((rdSource));
+				if (Marshal.IsComObject(rdSource)) Marshal.ReleaseComObject(rdSource);
 			}
 			return props;
 		}
@@ -963,7 +961,7 @@ namespace ExchangeBackup
 				// Inbox1@2004&#4501&#4502T10&#5800&#5800Z.rbexag, and the counter grows when one
 				// archive fills.
 				aFile = strPath + strItem + Count + strFile + ".rbexag"; 
-				destinationFile = new DiskFile(strPath + strItem + Count + strFile + ".rbexag");
+				destinationFile = new DiskFile(aFile);
 				destinationArchive = new ZipArchive(destinationFile);
 			}catch(Exception expBasic)
 			{
@@ -1053,7 +1051,7 @@ namespace ExchangeBackup
 				try{
 					// The decoded string is parsed only to validate it, and any parse failure
 					// gives null.
-					DateTime dt = Convert.ToDateTime(reSult);  //check errors here if data not well formatted
+					Convert.ToDateTime(reSult);  //check errors here if data not well formatted
 				}
 				catch(Exception expDT){reSult=null;}
 			}

@@ -108,9 +108,6 @@ namespace ExchangeBackup
 		/// <returns>Array of all nodes in the final rest of the tree based on params</returns>
 		public static string[] getNodes(string strNodeType, string strNodeName, Session _sess)
 		{
-			//sess var for curr datasource
-			string str1 = _sess.Domain;
-
 			NodeState temp;
 			temp.nodeType = "MailBoxes";
 			temp.tag = _sess.MailBoxes;

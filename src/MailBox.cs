@@ -63,7 +63,6 @@ namespace ExchangeBackup
             CDO.IDataSource ads = (CDO.IDataSource)_person;
             try
             {
-                ads = (CDO.IDataSource)_person;
                 // Binds the CDO person read-only through its MAILTO URL; adFailIfNotExists makes
                 // an unknown address throw instead of creating anything.
                 ads.Open("MAILTO:" + _email, null, ADODB.ConnectModeEnum.adModeRead, ADODB.RecordCreateOptionsEnum.adFailIfNotExists, ADODB.RecordOpenOptionsEnum.adOpenSource, "", "");

@@ -30,7 +30,7 @@ namespace ExchangeBackup
 			if ("MailBoxFolder" != session.GetResourceTypeByPath(folderPath)) throw new ArgumentException(folderPath + " is not a MailBox Folder", "folderPath");
 
 			_path = folderPath;
-			string[] PathParts = _path.Split((char)'/');
+			string[] PathParts = _path.Split('/');
 			// The folder URL ends in a slash, so the second-to-last part is the folder name.
 			this._name = PathParts[PathParts.Length-2];
 			_session = session;
@@ -114,7 +114,7 @@ namespace ExchangeBackup
 			_metadata.ContentType = "MailBoxFolder";
 			_metadata.DisplayName = this._folder.DisplayName;
 			
-			string[] PathParts = _path.Split((char)'/');
+			string[] PathParts = _path.Split('/');
 			if (0 != String.Compare(PathParts[4], _session.Domain, true))
 			{
 				PathParts[6] += "@" + PathParts[4];

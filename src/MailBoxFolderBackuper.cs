@@ -213,8 +213,6 @@ namespace ExchangeBackup
 			}
 			catch (System.Exception ex)
 			{
-				string str1 = ex.ToString();
-				string msg = ex.Message;
 				BackuperItemFailedEventArgs e = new BackuperItemFailedEventArgs( backupItem.Path, ex );
 				OnItemFailed( e );
 				// Backup for this object failed. 
@@ -236,9 +234,8 @@ namespace ExchangeBackup
 					if (System.Runtime.InteropServices.Marshal.IsComObject(conn)) System.Runtime.InteropServices.Marshal.ReleaseComObject(conn);
 					if (System.Runtime.InteropServices.Marshal.IsComObject(rs)) System.Runtime.InteropServices.Marshal.ReleaseComObject(rs);
 				}
-				catch (Exception exx)
+				catch (Exception)
 				{
-					string str1 = exx.ToString();
 				}
 			}
 		}
@@ -360,9 +357,8 @@ namespace ExchangeBackup
 					
 					if (System.Runtime.InteropServices.Marshal.IsComObject(rs)) System.Runtime.InteropServices.Marshal.ReleaseComObject(rs);
 				}
-				catch (Exception exx)
+				catch (Exception)
 				{
-					string str1 = exx.ToString();
 				}
 			}
 		}

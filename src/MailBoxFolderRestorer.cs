@@ -42,7 +42,7 @@ namespace ExchangeBackup
 			_folderPath = "";
 			// The href is split on '/', so a leading slash makes part 0 empty and part 1 the
 			// mailbox name, possibly carrying "@domain".
-			string[] _PathParts = _metadata.Href.Split((char)'/');
+			string[] _PathParts = _metadata.Href.Split('/');
 
 			// A mailbox from another domain was stored as "name@domain"; the domain moves into the
 			// store URL and the name is put back alone.
@@ -82,7 +82,7 @@ namespace ExchangeBackup
 
 						ADODB.Record _record = new ADODB.Record();
 						_record.Open(this._folderPath, _connection, 
-							(ADODB.ConnectModeEnum) ADODB.ConnectModeEnum.adModeReadWrite	// The connection mode for the Record, in this case read-write.
+							ADODB.ConnectModeEnum.adModeReadWrite	// The connection mode for the Record, in this case read-write.
 							, ADODB.RecordCreateOptionsEnum.adFailIfNotExists			// Creation options, in this case the folder must already exist.
 							, ADODB.RecordOpenOptionsEnum.adOpenSource					// You simply must specify this option for folders.
 							, null,null);												// Standard ADO.Open command parameters.

@@ -51,7 +51,6 @@ namespace ExchangeBackup{
             String sql;
             ADODB.Record record;
             String href;
-            Exception exp;
             string[] docFiles;
 
             try
@@ -98,10 +97,9 @@ namespace ExchangeBackup{
                     }
                     catch(Exception e)
                     {
-                        exp=e;
-                        Debug.WriteLine(exp.Message);
+                        Debug.WriteLine(e.Message);
                         // Items that could not be deleted stay in the folder, so this is reported.
-                        OnItemFailed(new RestorerItemFailedEventArgs(folderUrl,exp));
+                        OnItemFailed(new RestorerItemFailedEventArgs(folderUrl,e));
                     }
                     finally
                     {
@@ -180,8 +178,7 @@ namespace ExchangeBackup{
             }
             catch(Exception ex)
             {
-                exp=ex;
-                RestorerItemFailedEventArgs args=new RestorerItemFailedEventArgs(folderUrl,exp);
+                RestorerItemFailedEventArgs args=new RestorerItemFailedEventArgs(folderUrl,ex);
                 OnItemFailed(args);
             }
             finally

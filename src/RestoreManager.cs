@@ -202,7 +202,7 @@ namespace ExchangeBackup
                 } 
                 finally 
                 {
-                    if (stream != null) ((IDisposable)stream).Dispose();
+                    if (stream != null) stream.Dispose();
                 }
             }
 
@@ -348,8 +348,7 @@ namespace ExchangeBackup
             object item = null;
 
             // Deserialize metadata file
-            Metadata metadata = null;
-            metadata = GetMetadataFromZip(inputStream);
+            Metadata metadata = GetMetadataFromZip(inputStream);
 
             // In case of MIME objects
             // Create and initialize new COM item object.

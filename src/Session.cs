@@ -149,7 +149,7 @@ namespace ExchangeBackup
                         if (domain==null)
                                 throw new ArgumentNullException("domain");
                         if (user==null)
-                                throw new ArgumentNullException("user");;
+                                throw new ArgumentNullException("user");
                         if (password==null)
                                 throw new ArgumentNullException("password");
                         _fqdn = fqdn; 
@@ -457,8 +457,7 @@ namespace ExchangeBackup
                 {
 
 
-                    String retStr = "";
-                    retStr = BackupManager.BackupInfo;
+                    String retStr = BackupManager.BackupInfo;
 
                     BackupManager.BackupInfo = "";
                                       
@@ -685,7 +684,6 @@ namespace ExchangeBackup
                 /// </summary>
                 private void rm_CreateDirectoryFailed(object sender, RestorerItemFailedEventArgs e)
                 {
-                        _rerrmess = "";
                         _rerrmess = e.ItemPath + e.Exception.Message;
                         _rerrors = true;
                         _SessError += e.Exception.Message;
@@ -696,7 +694,6 @@ namespace ExchangeBackup
                 /// </summary>
                 private void rm_RestoreItemFailed(object sender, RestorerItemFailedEventArgs e)
                 {
-                        _rerrmess = "";
                         _rerrmess = e.ItemPath + e.Exception.Message;
                         _rerrors = true;
                         _SessError += e.Exception.Message;
@@ -708,7 +705,6 @@ namespace ExchangeBackup
                 private void bm_CurBackupItemFailed(object sender, BackuperItemFailedEventArgs e)
                 {
 
-                        _berrmess = "";
                         _berrmess = e.ItemPath + " " + e.Exception.Message;
                         _berrors = true;
 
@@ -721,7 +717,6 @@ namespace ExchangeBackup
                 /// </summary>
                 public void backupErrorNotify(string itemPath, string excpMess)
                 {
-                        _berrmess = "";
                         _berrmess = itemPath + " " + excpMess;
                         _berrors = true;
 
@@ -735,7 +730,6 @@ namespace ExchangeBackup
                 /// </summary>
                 public void restoreErrorNotify(string itemPath, string excpMess)
                 {
-                        _rerrmess = "";
                         _rerrmess = itemPath + excpMess;
                         _rerrors = true;
                         _SessError += excpMess;
@@ -815,9 +809,6 @@ namespace ExchangeBackup
                     BackupManager.TempPath = TempPath;
                     BackupManager.ExcludeList = exList;
                     int limitScan = 0;
-                    // Boxed default for IncrementLimit: when that value is absent, GetValue
-                    // returns this 0.
-                    object inSvData = limitScan;
 
                     string agentPath = null;
                     bool isFileExist = false;
@@ -874,7 +865,7 @@ namespace ExchangeBackup
                         // ZipLimit
 
                         object data = rk2.GetValue("ZipLimit", tlimit);
-                        object dataInc = rk2.GetValue("IncrementLimit", inSvData);
+                        object dataInc = rk2.GetValue("IncrementLimit", limitScan);
                         // A missing ZipLimit value under an existing key gives the 1000 default,
                         // as a failure of this block does.
                         tlimit = Convert.ToInt32(data);
