@@ -1038,7 +1038,7 @@ namespace ExchangeBackup
 		/// <returns>returns a date time string</returns>
 		public static string GetDateFromFile(string strFile)
 		{
-			string reSult = null;
+			string result = null;
 			string strLastDelimiter = strFile.Substring(strFile.LastIndexOf(@"\")+1);
 			// The date is the text after the last '@' in the file name; names lacking both encoded
 			// markers give null.
@@ -1047,16 +1047,16 @@ namespace ExchangeBackup
 			if (tempResult.IndexOf("&#45") >= 0 & tempResult.IndexOf("&#58") >= 0)
 			{
 				string strDate = tempResult.Replace("&#45","-");
-				reSult = strDate.Replace("&#58",":");
+				result = strDate.Replace("&#58",":");
 				try{
 					// The decoded string is parsed only to validate it, and any parse failure
 					// gives null.
-					Convert.ToDateTime(reSult);  //check errors here if data not well formatted
+					Convert.ToDateTime(result);  //check errors here if data not well formatted
 				}
-				catch(Exception expDT){reSult=null;}
+				catch(Exception expDT){result=null;}
 			}
-			else reSult = null;
-			return reSult;
+			else result = null;
+			return result;
 	}
 
 		/// <summary>

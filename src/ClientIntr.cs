@@ -202,7 +202,7 @@ namespace ExchangeBackup
 			IDirectories rootDir;
 			IDirectory retDir;
 
-			bool tTrue = false, tTrue2 = false;
+			bool nextLevelFound = false, oldNodeCached = false;
 			bool ret2 = false; //need a false flag for when ex set isnt done
 
 			int i = 0;
@@ -415,7 +415,7 @@ namespace ExchangeBackup
 			while((strNodeName != temp.path)) 
 			{ 
 				//just in case...
-				tTrue = false;	
+				nextLevelFound = false;	
 				tempFinal = temp;
 				
 				retDir = temp.tag as IDirectory;
@@ -427,7 +427,7 @@ namespace ExchangeBackup
 
 				foreach(IDirectory ib in retDir.GetDirectories())
 				{
-					if (tTrue==false) 
+					if (nextLevelFound==false) 
 					{
 						locA = strNodeName;				
 
@@ -440,11 +440,11 @@ namespace ExchangeBackup
 							tempRet.nodeType = strNodeType;
 							tempRet.path = temp.path + "\\" + ib.Name;
 							temp = tempRet;
-							tTrue=true;
+							nextLevelFound=true;
 						}
 					}
 
-					if (tTrue2 == false) 
+					if (oldNodeCached == false) 
 					{
 						locA = strOldNode;
 
@@ -460,14 +460,14 @@ namespace ExchangeBackup
 								tempRet.path = tempFinal.path + "\\" + ib.Name;
 
 								tempStor.Add(tempRet);
-								tTrue2 = true;
+								oldNodeCached = true;
 								break;
 							}
 							locA = upFolderLevel(locA);
 						}
 					}
 
-					if (tTrue == true && tTrue2 == true) break;
+					if (nextLevelFound == true && oldNodeCached == true) break;
 				}
 
 				if (temp.path == tempFinal.path) //if nothing changes in last iteration, dont let it infinite loop, and return a false flag for failure
@@ -511,10 +511,10 @@ namespace ExchangeBackup
 			ret.path = null;
 			ret.tag = null;
 
-			string str2;
-			str2 = strNodeName;
+			string nodePath;
+			nodePath = strNodeName;
 
-			while (str2 != null)
+			while (nodePath != null)
 			//works because naming structure goes directories before files/objects or whatever you want to call them
 			{
 
@@ -528,7 +528,7 @@ namespace ExchangeBackup
 
 						if (t.nodeType == strNodeType)
 						{
-							if (t.path == str2)
+							if (t.path == nodePath)
 							{
 								ret = t;
 								break;
@@ -540,9 +540,9 @@ namespace ExchangeBackup
 					}
 
 					if (ret.nodeType == strNodeType) break;
-					str2 = upFolderLevel(str2);
+					nodePath = upFolderLevel(nodePath);
 				}
-				else str2 = null;
+				else nodePath = null;
 			}
 
 			return ret;

@@ -169,8 +169,8 @@ namespace ExchangeBackup
 							{
 								// Fix problem with non-standard ldap entries
 								WebDavProp _prop = new WebDavProp(_dbObjectUrl, new System.Net.NetworkCredential(_session.User, _session.Password,_session.Domain));
-								Metadata _metadata = RestoreManager.GetMetadataFromZip(File.OpenRead(file));
-								string lLdapMembers = _metadata.GetProperty("http://schemas.microsoft.com/mapi/dlmembers");
+								Metadata itemMetadata = RestoreManager.GetMetadataFromZip(File.OpenRead(file));
+								string lLdapMembers = itemMetadata.GetProperty("http://schemas.microsoft.com/mapi/dlmembers");
 								_prop.SetResponseXml(_dbObjectUrl, "dlmembers", lLdapMembers);
 							}
 						}

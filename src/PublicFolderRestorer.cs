@@ -113,16 +113,16 @@ namespace ExchangeBackup{
                 for(int i=0;i<docFiles.Length;i++)
                 {
                     string fileName=docFiles[i];
-                    string href2=Path.GetFileName(fileName);
+                    string itemName=Path.GetFileName(fileName);
                     // Strips the 12-character ".item.rbexag" suffix, so
                     // "C:\bak\note.eml.item.rbexag" gives the item name "note.eml".
-                    href2=href2.Substring(0,href2.Length-12);
+                    itemName=itemName.Substring(0,itemName.Length-12);
 
                     //skip the metadata file
-                    if(0!=string.Compare(Configuration.MetaDataFileName,href2,true))
+                    if(0!=string.Compare(Configuration.MetaDataFileName,itemName,true))
                     {
                         IDataSource item=null;
-                        string uri=folderUrl+href2;
+                        string uri=folderUrl+itemName;
 
                         //if append mode and the item exists then not store
                         if(mode==RestoreMode.Append)
@@ -165,7 +165,7 @@ namespace ExchangeBackup{
                         }
                         catch(Exception exp2)
                         {
-                            RestorerItemFailedEventArgs args=new RestorerItemFailedEventArgs(href2,exp2);
+                            RestorerItemFailedEventArgs args=new RestorerItemFailedEventArgs(itemName,exp2);
                             OnItemFailed(args);
                         }
                         finally

@@ -133,14 +133,14 @@ namespace ExchangeBackup
                 {
                     stack.Push(restorer);
 
-                    Metadata mtdta = restorer.Metadata.Parent;
+                    Metadata parentMetadata = restorer.Metadata.Parent;
 
-                    if (null != mtdta)
+                    if (null != parentMetadata)
                     {
-                        restorer = GetRestorer(mtdta);
+                        restorer = GetRestorer(parentMetadata);
                         // A parent of a type no restorer handles is left as it is.
                         if (null == restorer) break;
-                        restorer.Init(null, mtdta, session);
+                        restorer.Init(null, parentMetadata, session);
                     }
                     else break;
                 }

@@ -811,7 +811,7 @@ namespace ExchangeBackup
                     int limitScan = 0;
 
                     string agentPath = null;
-                    bool isFileExist = false;
+                    bool isExch2007 = false;
                     string strForceFull = "false";
 
                     int iLimit = 0;
@@ -845,12 +845,12 @@ namespace ExchangeBackup
                             if (str != null && str != "")
                             {
                                 if (str == "True")
-                                    isFileExist = true;
+                                    isExch2007 = true;
                             }
                             else
                             {
                                 if (System.IO.File.Exists(agentPath + "ExchIncremental.ini"))
-                                    isFileExist = true;
+                                    isExch2007 = true;
                             }
 
                         }
@@ -858,7 +858,7 @@ namespace ExchangeBackup
                         {
                             if (System.IO.File.Exists(agentPath + "ExchIncremental.ini"))
                             {
-                                isFileExist = true;
+                                isExch2007 = true;
                             }
                         }
 
@@ -881,7 +881,7 @@ namespace ExchangeBackup
                     catch (Exception e)
                     {
                         // Any failure in the registry reads resets all three settings together to
-                        // 1000, 0 and false. isFileExist keeps whatever was decided before the
+                        // 1000, 0 and false. isExch2007 keeps whatever was decided before the
                         // failure.
                         tlimit = 1000;
                         limitScan = 0;
@@ -891,7 +891,7 @@ namespace ExchangeBackup
                     BackupManager.ZipMaxLimit = tlimit;
 
                     BackupManager.IncrementScanLimit = limitScan;
-                    BackupManager.isExch2007 = isFileExist;
+                    BackupManager.isExch2007 = isExch2007;
 
                     if (strForceFull.ToLower() == "true")
                         BackupManager.ForceFull = true;
