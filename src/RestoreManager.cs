@@ -272,7 +272,7 @@ namespace ExchangeBackup
                             bytesRead = zipStream.Read(blockOfBytes, 0, blockOfBytes.Length);
                             if (bytesRead > 0)
                             {
-                                if (bytesRead == 2048)
+                                if (bytesRead == blockOfBytes.Length)
                                 {
                                     itemStream.Write(blockOfBytes);
                                 }
@@ -301,7 +301,7 @@ namespace ExchangeBackup
                             bytesRead = zipStream.Read(blockOfBytes, 0, blockOfBytes.Length);
                             if (bytesRead > 0)
                             {
-                                if (bytesRead == 2048)
+                                if (bytesRead == blockOfBytes.Length)
                                 {
                                     ms.Write(blockOfBytes, 0, blockOfBytes.Length);
                                 }
@@ -405,7 +405,7 @@ namespace ExchangeBackup
             string displayUnzipError = null;
             string destFile = null;
             int idx;
-            int fileLength = 32767;
+            int chunkLength = 32767;
             long remainingBytes = 0;
             Xceed.Zip.ZipArchive zipFile;
             Xceed.FileSystem.DiskFolder destFolder;
@@ -454,16 +454,16 @@ namespace ExchangeBackup
                                                 outStream = new System.IO.FileStream(System.IO.Path.Combine(strPath, destFile), System.IO.FileMode.Create);
 
                                                 idx = 0;
-                                                fileLength = 32767;
+                                                chunkLength = buffer.Length;
                                                 remainingBytes = zFile.Size;
                                                 while (remainingBytes > idx)
                                                 {
-                                                    if (idx + fileLength > remainingBytes) // reduce filelength to fit
+                                                    if (idx + chunkLength > remainingBytes) // reduce chunkLength to fit
                                                     {
-                                                        fileLength = (int)(remainingBytes - idx);
+                                                        chunkLength = (int)(remainingBytes - idx);
                                                     }
                                                     // A read may return fewer bytes than asked for.
-                                                    int bytesRead = inStream.Read(buffer, 0, fileLength);
+                                                    int bytesRead = inStream.Read(buffer, 0, chunkLength);
                                                     if (bytesRead == 0) throw new EndOfStreamException(zFile.Name);
                                                     outStream.Write(buffer, 0, bytesRead);
                                                     idx += bytesRead;
