@@ -49,7 +49,6 @@ namespace ExchangeBackup
 			_items = new ArrayList();
 
 			MailBox _mailBox;
-			ArrayList _MailBoxLIst = new ArrayList();
 				
 			DirectoryEntry Root_DE = _session.ActiveDirectoryObject;
 			DirectorySearcher ADsearcher = new DirectorySearcher();
